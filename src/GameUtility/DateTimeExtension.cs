@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// Clock helpers: Now is the local time, and HighAccuracyTimestamp its milliseconds since the Unix epoch.
+/// </summary>
+public static partial class DateTimeExtension
+{
+    public static DateTime Now
+    {
+        get { return DateTime.Now; }
+    }
+
+    public static long HighAccuracyTimestamp(this DateTime time)
+    {
+        return (long)(time.ToUniversalTime() - DateTime.UnixEpoch).TotalMilliseconds;
+    }
+}

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Extension methods on engine objects used by the scripts. Partial, so each area adds its own.
+/// </summary>
+public static partial class GameExtension
+{
+    /// <summary>
+    /// Yields, for the transform and then each descendant depth first, its T component or null.
+    /// </summary>
+    public static IEnumerable<T> GetEnumeratorComponentsInSelfChildren<T>(this Transform transform) where T : Component
+    {
+        yield return transform.GetComponent<T>();
+        for (int i = 0; i < transform.childCount; i++)
+        {
+            foreach (T t in transform.GetChild(i).GetEnumeratorComponentsInSelfChildren<T>())
+            {
+                yield return t;
+            }
+        }
+    }
+}

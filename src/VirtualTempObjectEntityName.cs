@@ -1,0 +1,6 @@
+/// <summary>
+/// The kind of a virtual temporary object (VirtualTempObject.EntityName); no kinds are named by the code yet.
+/// </summary>
+public enum VirtualTempObjectEntityName
+{
+}

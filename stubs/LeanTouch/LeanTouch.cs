@@ -1,0 +1,241 @@
+// Stand-in for Lean.Touch: LeanTouch turns the engine's touches (or the held mouse) into fingers and raises its events each frame; LeanGesture measures them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Lean.Touch
+{
+    /// <summary>One pointer: a touch by its id, or the mouse (index -1) while a button is held.</summary>
+    public partial class LeanFinger
+    {
+        public int Index;
+        public bool Set;
+        public bool Down;
+        public bool Up;
+        public float Age;
+        public int TapCount;
+        public Vector2 StartScreenPosition;
+        public Vector2 LastScreenPosition;
+        public Vector2 ScreenPosition;
+
+        public Vector2 ScreenDelta
+        {
+            get { return ScreenPosition - LastScreenPosition; }
+        }
+
+        /// <summary>The ray through the finger from the given camera, or the main camera.</summary>
+        public Ray GetRay(Camera camera = null)
+        {
+            return (camera ?? Camera.main).ScreenPointToRay(ScreenPosition);
+        }
+    }
+
+    /// <summary>Marks a selectable object (only as GetFingers' filter).</summary>
+    public partial class LeanSelectable : MonoBehaviour
+    {
+    }
+
+    public partial class LeanTouch : MonoBehaviour
+    {
+        /// <summary>A finger held at most this long and moved less than SwipeThreshold pixels taps; moved more, it swipes.</summary>
+        public static float TapThreshold = 0.2f;
+        public static float SwipeThreshold = 50f;
+
+        public static List<LeanFinger> Fingers = new List<LeanFinger>();
+
+        public static event Action<LeanFinger> OnFingerDown;
+        public static event Action<LeanFinger> OnFingerSet;
+        public static event Action<LeanFinger> OnFingerUp;
+        public static event Action<LeanFinger> OnFingerTap;
+        public static event Action<LeanFinger> OnFingerSwipe;
+        public static event Action<List<LeanFinger>> OnGesture;
+
+        static readonly Dictionary<int, float> lastTapTime = new Dictionary<int, float>();
+
+        /// <summary>The held fingers; none unless exactly requiredFingerCount are held (when above 0).</summary>
+        public static List<LeanFinger> GetFingers(bool ignoreStartedOverGui, int requiredFingerCount = 0, LeanSelectable requiredSelectable = null)
+        {
+            List<LeanFinger> held = Fingers.FindAll(f => f.Set);
+            if (requiredFingerCount > 0 && held.Count != requiredFingerCount)
+            {
+                held.Clear();
+            }
+            return held;
+        }
+
+        void Update()
+        {
+            Fingers.RemoveAll(f => f.Up);
+            foreach (LeanFinger f in Fingers)
+            {
+                f.LastScreenPosition = f.ScreenPosition;
+                f.Down = false;
+            }
+            var seen = new HashSet<int>();
+            if (Input.touchCount > 0)
+            {
+                foreach (UnityEngine.Touch t in Input.touches)
+                {
+                    if (t.phase != TouchPhase.Ended && t.phase != TouchPhase.Canceled)
+                    {
+                        Press(t.fingerId, t.position);
+                        seen.Add(t.fingerId);
+                    }
+                }
+            }
+            else if (Input.GetMouseButton(0) || Input.GetMouseButton(1) || Input.GetMouseButton(2))
+            {
+                Press(-1, Input.mousePosition);
+                seen.Add(-1);
+            }
+            foreach (LeanFinger f in Fingers)
+            {
+                if (!seen.Contains(f.Index))
+                {
+                    f.Set = false;
+                    f.Up = true;
+                }
+            }
+            Raise();
+        }
+
+        void Press(int index, Vector2 position)
+        {
+            LeanFinger f = Fingers.Find(x => x.Index == index);
+            if (f == null)
+            {
+                f = new LeanFinger { Index = index, Down = true, StartScreenPosition = position, LastScreenPosition = position };
+                Fingers.Add(f);
+            }
+            else
+            {
+                f.Age += Time.deltaTime;
+            }
+            f.Set = true;
+            f.ScreenPosition = position;
+        }
+
+        static void Raise()
+        {
+            foreach (LeanFinger f in Fingers.ToArray())
+            {
+                if (f.Down)
+                {
+                    OnFingerDown?.Invoke(f);
+                }
+                if (f.Set)
+                {
+                    OnFingerSet?.Invoke(f);
+                }
+                if (f.Up)
+                {
+                    OnFingerUp?.Invoke(f);
+                    if (f.Age <= TapThreshold)
+                    {
+                        if ((f.ScreenPosition - f.StartScreenPosition).magnitude < SwipeThreshold)
+                        {
+                            bool again = lastTapTime.TryGetValue(f.Index, out float last) && Time.time - last <= TapThreshold * 2;
+                            f.TapCount = again ? f.TapCount + 1 : 1;
+                            lastTapTime[f.Index] = Time.time;
+                            OnFingerTap?.Invoke(f);
+                        }
+                        else
+                        {
+                            OnFingerSwipe?.Invoke(f);
+                        }
+                    }
+                }
+            }
+            List<LeanFinger> held = GetFingers(false);
+            if (held.Count > 0)
+            {
+                OnGesture?.Invoke(held);
+            }
+        }
+    }
+
+    /// <summary>Measures of a set of fingers between the last frame and this one.</summary>
+    public static partial class LeanGesture
+    {
+        public static Vector2 GetScreenCenter(List<LeanFinger> fingers)
+        {
+            return Center(fingers, false);
+        }
+
+        public static Vector2 GetLastScreenCenter(List<LeanFinger> fingers)
+        {
+            return Center(fingers, true);
+        }
+
+        static Vector2 Center(List<LeanFinger> fingers, bool last)
+        {
+            Vector2 sum = Vector2.zero;
+            foreach (LeanFinger f in fingers)
+            {
+                sum += last ? f.LastScreenPosition : f.ScreenPosition;
+            }
+            return fingers.Count == 0 ? Vector2.zero : sum / fingers.Count;
+        }
+
+        /// <summary>How far the fingers' centre moved.</summary>
+        public static Vector2 GetScreenDelta(List<LeanFinger> fingers)
+        {
+            return GetScreenCenter(fingers) - GetLastScreenCenter(fingers);
+        }
+
+        static float Spread(List<LeanFinger> fingers, bool last)
+        {
+            Vector2 c = Center(fingers, last);
+            float sum = 0;
+            foreach (LeanFinger f in fingers)
+            {
+                sum += ((last ? f.LastScreenPosition : f.ScreenPosition) - c).magnitude;
+            }
+            return sum / fingers.Count;
+        }
+
+        /// <summary>The fingers' spread about their centre now over the last frame's (1 with fewer than two fingers).</summary>
+        public static float GetPinchScale(List<LeanFinger> fingers, float wheelSensitivity = 0f)
+        {
+            if (fingers.Count < 2)
+            {
+                return 1f;
+            }
+            float now = Spread(fingers, false), last = Spread(fingers, true);
+            return now > 0 && last > 0 ? now / last : 1f;
+        }
+
+        /// <summary>The inverse of the pinch scale: last frame's spread over this frame's.</summary>
+        public static float GetPinchRatio(List<LeanFinger> fingers, float wheelSensitivity = 0f)
+        {
+            if (fingers.Count < 2)
+            {
+                return 1f;
+            }
+            float now = Spread(fingers, false), last = Spread(fingers, true);
+            return now > 0 && last > 0 ? last / now : 1f;
+        }
+
+        /// <summary>The mean turn of the fingers about their centre since the last frame, counter-clockwise positive (0 with fewer than two fingers).</summary>
+        public static float GetTwistDegrees(List<LeanFinger> fingers)
+        {
+            if (fingers.Count < 2)
+            {
+                return 0f;
+            }
+            Vector2 c = Center(fingers, false), lc = Center(fingers, true);
+            float sum = 0;
+            foreach (LeanFinger f in fingers)
+            {
+                Vector2 a = f.LastScreenPosition - lc, b = f.ScreenPosition - c;
+                sum += Mathf.DeltaAngle(Mathf.Atan2(a.y, a.x) * Mathf.Rad2Deg, Mathf.Atan2(b.y, b.x) * Mathf.Rad2Deg);
+            }
+            return sum / fingers.Count;
+        }
+
+        public static float GetTwistRadians(List<LeanFinger> fingers)
+        {
+            return GetTwistDegrees(fingers) * Mathf.Deg2Rad;
+        }
+    }
+}

@@ -1,0 +1,233 @@
+// Stand-in for UnityEngine.Object: names, destroy (delayed to the end of the frame), instantiate, find, and the null test of a destroyed object.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class Object
+    {
+        static int nextId = 1;
+        readonly int instanceId = nextId++;
+        string objectName;
+
+        internal bool destroyed;
+
+        public virtual string name
+        {
+            get { return objectName; }
+            set { objectName = value; }
+        }
+
+        public HideFlags hideFlags { get; set; }
+
+        public int GetInstanceID()
+        {
+            return instanceId;
+        }
+
+        public override string ToString()
+        {
+            return name + " (" + GetType().FullName + ")";
+        }
+
+        internal static bool IsAlive(Object o)
+        {
+            return !ReferenceEquals(o, null) && !o.destroyed;
+        }
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aliveA = IsAlive(a), aliveB = IsAlive(b);
+            if (!aliveA || !aliveB)
+            {
+                return aliveA == aliveB;
+            }
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b)
+        {
+            return !(a == b);
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is Object o ? this == o : (other == null && !IsAlive(this));
+        }
+
+        public override int GetHashCode()
+        {
+            return instanceId;
+        }
+
+        public static implicit operator bool(Object o)
+        {
+            return IsAlive(o);
+        }
+
+        /// <summary>Marks the object for destruction at the end of this frame (or after t seconds).</summary>
+        public static void Destroy(Object obj, float t = 0f)
+        {
+            if (!IsAlive(obj))
+            {
+                return;
+            }
+            Engine.ScheduleDestroy(obj, Time.time + t);
+        }
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (IsAlive(obj))
+            {
+                obj.DestroyNow();
+            }
+        }
+
+        /// <summary>Takes effect at once: components lose their callbacks, GameObjects leave the scene.</summary>
+        internal virtual void DestroyNow()
+        {
+            destroyed = true;
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null)
+            {
+                go.transform.root.gameObject.dontDestroyOnLoad = true;
+            }
+        }
+
+        public static T Instantiate<T>(T original) where T : Object
+        {
+            return (T)Instantiate((Object)original);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            return Instantiate(original, parent, false);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            T copy = (T)Instantiate((Object)original);
+            Transform t = copy as Transform ?? (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            t.SetParent(parent, instantiateInWorldSpace);
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = (T)Instantiate((Object)original);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            t.position = position;
+            t.rotation = rotation;
+            return copy;
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = (T)Instantiate((Object)original);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            t.SetParent(parent, false);
+            t.position = position;
+            t.rotation = rotation;
+            return copy;
+        }
+
+        /// <summary>Clones a GameObject hierarchy with its components (public and serialized fields copied, references into the copied hierarchy remapped), or any other object by a shallow copy.</summary>
+        public static Object Instantiate(Object original)
+        {
+            if (!IsAlive(original))
+            {
+                throw new ArgumentException("The Object you want to instantiate is null.");
+            }
+            if (original is Component c)
+            {
+                GameObject goCopy = (GameObject)Instantiate(c.gameObject);
+                return goCopy.GetComponent(c.GetType());
+            }
+            if (original is GameObject go)
+            {
+                var map = new Dictionary<Object, Object>();
+                GameObject copy = go.CloneHierarchy(null, map);
+                copy.name = go.name + "(Clone)";
+                copy.RemapAndWake(map);
+                return copy;
+            }
+            Object o = (Object)original.MemberwiseClone();
+            o.objectName = original.name;
+            return o;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            return (T)FindObjectOfType(typeof(T));
+        }
+
+        public static Object FindObjectOfType(Type type)
+        {
+            foreach (Object o in Engine.FindObjects(type))
+            {
+                return o;
+            }
+            return null;
+        }
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var list = new List<T>();
+            foreach (Object o in Engine.FindObjects(typeof(T)))
+            {
+                list.Add((T)o);
+            }
+            return list.ToArray();
+        }
+    }
+
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public partial class SerializeField : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public partial class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order)
+        {
+            this.order = order;
+        }
+
+        public int order { get; private set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public partial class ExecuteInEditMode : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public partial class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+
+        public RequireComponent(Type requiredComponent)
+        {
+            m_Type0 = requiredComponent;
+        }
+    }
+}
