@@ -9,6 +9,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool dontDestroyOnLoad;
+        internal bool inScene;
         bool active = true;
 
         public GameObject() : this("New Game Object")
@@ -33,7 +34,17 @@ namespace UnityEngine
             var t = (Transform)Activator.CreateInstance(transformType ?? typeof(Transform), true);
             t.gameObject = this;
             components.Add(t);
-            Engine.objects.Add(this);
+            inScene = register;
+            if (register)
+            {
+                Engine.objects.Add(this);
+            }
+        }
+
+        /// <summary>An object outside the scene (a loaded view asset): no callbacks run on it until it is instantiated.</summary>
+        internal static GameObject CreateAsset(string name)
+        {
+            return new GameObject(name, false);
         }
 
         public Transform transform
@@ -96,7 +107,7 @@ namespace UnityEngine
             }
             Component c = CreateComponent(componentType);
             c.OnAdded();
-            if (c is MonoBehaviour b)
+            if (c is MonoBehaviour b && inScene)
             {
                 Engine.Refresh(b);
             }
@@ -108,7 +119,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             components.Add(c);
-            if (c is MonoBehaviour b)
+            if (c is MonoBehaviour b && inScene)
             {
                 Engine.behaviours.Add(b);
             }

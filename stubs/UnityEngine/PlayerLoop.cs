@@ -38,6 +38,9 @@ namespace UnityEngine
         /// <summary>Application.persistentDataPath: the environment variable GAME_PERSISTENT_DATA_PATH, else a folder under the system temp folder.</summary>
         public static string PersistentDataPath;
 
+        /// <summary>The folder Resources.Load reads: the environment variable GAME_RESOURCES_PATH, else src/Resources of this checkout.</summary>
+        public static string ResourcesPath;
+
         /// <summary>Every log line (type and message), in order.</summary>
         public static readonly List<string> Log = new List<string>();
 
@@ -76,6 +79,7 @@ namespace UnityEngine
             Gizmos.Drawn.Clear();
             Debug.Lines.Clear();
             Application.ResetEvents();
+            Resources.Reset();
             UpdateHooks.Clear();
             LogWriter = null;
             QuitRequested = false;
@@ -90,6 +94,7 @@ namespace UnityEngine
         {
             FrameTime = 0.02f;
             DataPath = Environment.GetEnvironmentVariable("GAME_DATA_PATH") ?? FindSourceFolder();
+            ResourcesPath = Environment.GetEnvironmentVariable("GAME_RESOURCES_PATH") ?? Path.Combine(FindSourceFolder(), "Resources");
             PersistentDataPath = Environment.GetEnvironmentVariable("GAME_PERSISTENT_DATA_PATH") ?? Path.Combine(Path.GetTempPath(), "GameClient", "persistent");
             Screen.SetResolution(1280, 720, false);
         }
@@ -237,7 +242,7 @@ namespace UnityEngine
         /// <summary>Brings a script's Awake/OnEnable/OnDisable state in line with its object and enabled flag.</summary>
         internal static void Refresh(MonoBehaviour b)
         {
-            if (b.destroyed)
+            if (b.destroyed || !b.gameObject.inScene)
             {
                 return;
             }
