@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using BitBenderGames;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;

@@ -199,7 +199,7 @@ namespace UnityEngine
         HideAndDontSave = 61
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public partial class SerializeField : Attribute
     {
     }

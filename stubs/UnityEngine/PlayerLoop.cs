@@ -135,6 +135,10 @@ namespace UnityEngine
         {
             UseLoopContext();
             Time.Advance(FrameTime);
+            if (Time.frameCount == 1)
+            {
+                Application.PlayStart();
+            }
             Input.BeginFrame();
             Debug.Lines.Clear();
             MonoBehaviour[] order = Ordered();

@@ -1,0 +1,5 @@
+public enum ResourceLoadMode
+{
+    Start,
+    OnDemand
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+/// <summary>
+/// Shows the device and graphics device names in a label.
+/// </summary>
+public class ShowDeviceInfo : MonoBehaviour
+{
+    private void OnGUI()
+    {
+        GUI.Label(new Rect(10, 10, 600, 20), SystemInfo.deviceModel + " " + SystemInfo.graphicsDeviceName);
+    }
+}
