@@ -205,7 +205,17 @@ public static class Program
 
     static void LogCall(string label, object[] args)
     {
-        Debug.Log(label + "(" + string.Join(", ", args.Select(Format)) + ")");
+        Debug.Log(label + "(" + string.Join(", ", args.Select(Details)) + ")");
+    }
+
+    /// <summary>An argument, with the public properties of a plain class (event data) spelled out.</summary>
+    static string Details(object a)
+    {
+        if (a == null || a is string || a.GetType().IsValueType || a is UnityEngine.Object)
+        {
+            return Format(a);
+        }
+        return a.GetType().Name + " { " + string.Join(", ", a.GetType().GetProperties().Select(p => p.Name + " = " + Format(p.GetValue(a)))) + " }";
     }
 
     static float Number(string s)
@@ -281,6 +291,8 @@ public static class Program
     {
         if (v == null || (v is UnityEngine.Object o && !o)) return "null";
         if (v is float f) return f.ToString("0.####", CultureInfo.InvariantCulture);
+        if (v is LayerMask mask) return mask.value.ToString();
+        if (v is RaycastHit hit) return hit.collider == null ? "no hit" : "hit " + hit.collider.name + " at " + hit.point;
         if (v is string s) return "\"" + s + "\"";
         if (v is UnityEngine.Object uo) return uo.name + " (" + uo.GetType().Name + ")";
         if (v is IEnumerable e) return "[" + string.Join(", ", e.Cast<object>().Select(Format)) + "]";

@@ -35,6 +35,8 @@ namespace Lean.Touch
     {
     }
 
+    /// <summary>Runs before default-order scripts, so they read this frame's fingers.</summary>
+    [DefaultExecutionOrder(-100)]
     public partial class LeanTouch : MonoBehaviour
     {
         /// <summary>A finger held at most this long and moved less than SwipeThreshold pixels taps; moved more, it swipes.</summary>
