@@ -162,6 +162,14 @@ public static class Program
     static void SetMember(MemberInfo m, object target, string text)
     {
         Type type = m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
+        if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(type))
+        {
+            // An event gets a listener that logs its calls, as one wired in the editor would.
+            object e = m is FieldInfo ef ? ef.GetValue(target) : ((PropertyInfo)m).GetValue(target);
+            MethodInfo add = type.GetMethod("AddListener");
+            add.Invoke(e, new object[] { Logger(add.GetParameters()[0].ParameterType, text) });
+            return;
+        }
         object value = Parse(type, text, m.Name);
         if (m is FieldInfo fi)
         {

@@ -18,14 +18,6 @@ namespace UnityEngine.Events
             listeners.Clear();
         }
 
-        /// <summary>Calls the listeners in the order added, on a copy so a listener may add or remove others.</summary>
-        protected void InvokeAll(params object[] args)
-        {
-            foreach (Delegate d in listeners.ToArray())
-            {
-                d.DynamicInvoke(args);
-            }
-        }
     }
 
     [Serializable]
@@ -33,7 +25,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) { listeners.Add(call); }
         public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void Invoke() { InvokeAll(); }
+        public void Invoke() { foreach (UnityAction d in listeners.ToArray()) d(); }
     }
 
     [Serializable]
@@ -41,7 +33,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void Invoke(T0 arg0) { InvokeAll(arg0); }
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in listeners.ToArray()) d(arg0); }
     }
 }
 
