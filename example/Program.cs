@@ -8,10 +8,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-/// <summary>
-/// The host's part: a scene with a main camera and an object "Start" holding the start components named on the command
-/// line, then the editor's and player's input from stdin, one command a line (README lists them).
-/// </summary>
 public static class Program
 {
     static readonly Type[] allTypes = new[] { "GameClient", "Stubs" }.Select(Assembly.Load)
@@ -80,7 +76,6 @@ public static class Program
         }
     }
 
-    /// <summary>The object at this path ("a/b"), made (with its parents) if asked and new.</summary>
     static GameObject Object(string path, bool make)
     {
         GameObject found = FindPath(path);
@@ -120,7 +115,6 @@ public static class Program
             ?? throw new ArgumentException("no type " + name);
     }
 
-    /// <summary>Adds the component; as Unity's serializer does, public and serialized fields left null get empty values.</summary>
     static void AddComponent(GameObject go, string typeName)
     {
         Component c = go.AddComponent(FindType(typeName));
@@ -181,7 +175,6 @@ public static class Program
         }
     }
 
-    /// <summary>A value of the type from text: number, bool, text, x,y[,z[,w]], enum name, "view:Name", an object by path, a named asset (Shader.Find), or for a delegate a handler that logs its calls.</summary>
     static object Parse(Type type, string text, string label)
     {
         if (type == typeof(string)) return text;
@@ -202,7 +195,6 @@ public static class Program
         return find != null ? find.Invoke(null, new object[] { text }) : throw new ArgumentException("no object " + text);
     }
 
-    /// <summary>A delegate of the type that logs "label(arguments)" when called.</summary>
     static Delegate Logger(Type type, string label)
     {
         ParameterExpression[] ps = type.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
@@ -216,7 +208,6 @@ public static class Program
         Debug.Log(label + "(" + string.Join(", ", args.Select(Details)) + ")");
     }
 
-    /// <summary>An argument, with the public properties of a plain class (event data) spelled out.</summary>
     static string Details(object a)
     {
         if (a == null || a is string || a.GetType().IsValueType || a is UnityEngine.Object)
@@ -275,7 +266,6 @@ public static class Program
         }
     }
 
-    /// <summary>The component's public fields, and its public properties declared below the engine's base classes.</summary>
     static IEnumerable<string> Values(Component c)
     {
         var seen = new HashSet<string>();

@@ -5,7 +5,6 @@ using UnityEngine;
 
 namespace Lean.Touch
 {
-    /// <summary>One pointer: a touch by its id, or the mouse (index -1) while a button is held.</summary>
     public partial class LeanFinger
     {
         public int Index;
@@ -23,23 +22,19 @@ namespace Lean.Touch
             get { return ScreenPosition - LastScreenPosition; }
         }
 
-        /// <summary>The ray through the finger from the given camera, or the main camera.</summary>
         public Ray GetRay(Camera camera = null)
         {
             return (camera ?? Camera.main).ScreenPointToRay(ScreenPosition);
         }
     }
 
-    /// <summary>Marks a selectable object (only as GetFingers' filter).</summary>
     public partial class LeanSelectable : MonoBehaviour
     {
     }
 
-    /// <summary>Runs before default-order scripts, so they read this frame's fingers.</summary>
     [DefaultExecutionOrder(-100)]
     public partial class LeanTouch : MonoBehaviour
     {
-        /// <summary>A finger held at most this long and moved less than SwipeThreshold pixels taps; moved more, it swipes.</summary>
         public static float TapThreshold = 0.2f;
         public static float SwipeThreshold = 50f;
 
@@ -54,7 +49,6 @@ namespace Lean.Touch
 
         static readonly Dictionary<int, float> lastTapTime = new Dictionary<int, float>();
 
-        /// <summary>The held fingers; none unless exactly requiredFingerCount are held (when above 0).</summary>
         public static List<LeanFinger> GetFingers(bool ignoreStartedOverGui, int requiredFingerCount = 0, LeanSelectable requiredSelectable = null)
         {
             List<LeanFinger> held = Fingers.FindAll(f => f.Set);
@@ -156,7 +150,6 @@ namespace Lean.Touch
         }
     }
 
-    /// <summary>Measures of a set of fingers between the last frame and this one.</summary>
     public static partial class LeanGesture
     {
         public static Vector2 GetScreenCenter(List<LeanFinger> fingers)
@@ -179,7 +172,6 @@ namespace Lean.Touch
             return fingers.Count == 0 ? Vector2.zero : sum / fingers.Count;
         }
 
-        /// <summary>How far the fingers' centre moved.</summary>
         public static Vector2 GetScreenDelta(List<LeanFinger> fingers)
         {
             return GetScreenCenter(fingers) - GetLastScreenCenter(fingers);
@@ -196,7 +188,6 @@ namespace Lean.Touch
             return sum / fingers.Count;
         }
 
-        /// <summary>The fingers' spread about their centre now over the last frame's (1 with fewer than two fingers).</summary>
         public static float GetPinchScale(List<LeanFinger> fingers, float wheelSensitivity = 0f)
         {
             if (fingers.Count < 2)
@@ -207,7 +198,6 @@ namespace Lean.Touch
             return now > 0 && last > 0 ? now / last : 1f;
         }
 
-        /// <summary>The inverse of the pinch scale: last frame's spread over this frame's.</summary>
         public static float GetPinchRatio(List<LeanFinger> fingers, float wheelSensitivity = 0f)
         {
             if (fingers.Count < 2)
@@ -218,7 +208,6 @@ namespace Lean.Touch
             return now > 0 && last > 0 ? last / now : 1f;
         }
 
-        /// <summary>The mean turn of the fingers about their centre since the last frame, counter-clockwise positive (0 with fewer than two fingers).</summary>
         public static float GetTwistDegrees(List<LeanFinger> fingers)
         {
             if (fingers.Count < 2)

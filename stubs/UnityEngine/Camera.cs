@@ -7,7 +7,6 @@ namespace UnityEngine
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
 
-        /// <summary>The first enabled camera on an active object tagged MainCamera.</summary>
         public static Camera main
         {
             get
@@ -15,7 +14,7 @@ namespace UnityEngine
                 foreach (Object o in Engine.FindObjects(typeof(Camera)))
                 {
                     var c = (Camera)o;
-                    if (c.enabled && c.CompareTag("MainCamera"))
+                    if (c.enabled && c.tag == "MainCamera")
                     {
                         return c;
                     }
@@ -29,20 +28,9 @@ namespace UnityEngine
             get { return (float)Screen.width / Screen.height; }
         }
 
-        public int pixelWidth
-        {
-            get { return Screen.width; }
-        }
-
-        public int pixelHeight
-        {
-            get { return Screen.height; }
-        }
-
-        /// <summary>A ray from the camera's position through the screen point (pixels, origin bottom left).</summary>
         public Ray ScreenPointToRay(Vector3 pos)
         {
-            float tan = Mathf.Sin(fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Cos(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float tan = (float)System.Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float nx = 2f * pos.x / Screen.width - 1f, ny = 2f * pos.y / Screen.height - 1f;
             var local = new Vector3(nx * tan * aspect, ny * tan, 1f);
             return new Ray(transform.position, transform.rotation * local);

@@ -26,11 +26,6 @@ namespace UnityEngine
             set { gameObject.tag = value; }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return gameObject.CompareTag(tag);
-        }
-
         public T GetComponent<T>()
         {
             return gameObject.GetComponent<T>();
@@ -56,12 +51,6 @@ namespace UnityEngine
             return gameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public T GetComponentInParent<T>()
-        {
-            return gameObject.GetComponentInParent<T>();
-        }
-
-        /// <summary>Calls the named method on every script of this object that has it.</summary>
         public void SendMessage(string methodName, object value = null)
         {
             foreach (MonoBehaviour b in gameObject.GetComponents<MonoBehaviour>())
@@ -70,7 +59,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs once the component is on its object, before any callback.</summary>
         internal virtual void OnAdded()
         {
         }

@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        /// <summary>Each DrawLine as "start -> end color".</summary>
         public static readonly List<string> Lines = new List<string>();
 
         public static void Log(object message)
@@ -31,11 +30,6 @@ namespace UnityEngine
         public static void LogError(object message)
         {
             Write(LogType.Error, message);
-        }
-
-        public static void LogFormat(string format, params object[] args)
-        {
-            Write(LogType.Log, string.Format(format, args));
         }
 
         public static void LogException(Exception exception)
@@ -58,10 +52,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Immediate-mode GUI: what OnGUI draws in a frame is kept in Drawn; a Button returns true when the mouse went up inside it this frame.</summary>
     public static partial class GUI
     {
-        /// <summary>"Label (x, y, w, h): text" and "Button (...): text" lines of the last frame's OnGUI.</summary>
         public static readonly List<string> Drawn = new List<string>();
 
         public static Color color { get; set; } = Color.white;
@@ -87,7 +79,6 @@ namespace UnityEngine
 
     public static partial class Gizmos
     {
-        /// <summary>What OnDrawGizmos drew in the last frame, one line each.</summary>
         public static readonly List<string> Drawn = new List<string>();
 
         public static Color color { get; set; } = Color.white;

@@ -41,7 +41,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>An object outside the scene (a loaded view asset): no callbacks run on it until it is instantiated.</summary>
         internal static GameObject CreateAsset(string name)
         {
             return new GameObject(name, false);
@@ -71,11 +70,6 @@ namespace UnityEngine
             get { return active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         public void SetActive(bool value)
         {
             if (active == value)
@@ -91,7 +85,6 @@ namespace UnityEngine
             return (T)AddComponent(typeof(T));
         }
 
-        /// <summary>Adds the component (its RequireComponent ones first); on an active object Awake and OnEnable run at once.</summary>
         public Component AddComponent(Type componentType)
         {
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
@@ -182,20 +175,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null)
-                {
-                    return c;
-                }
-            }
-            return default(T);
-        }
-
-        /// <summary>The first active object with this name, or with this path of names from a root ("a/b").</summary>
         public static GameObject Find(string name)
         {
             int slash = name.IndexOf('/');
@@ -221,23 +200,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.objects)
-            {
-                if (go.activeInHierarchy && go.tag == tag)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            return FindWithTag(tag);
-        }
-
         internal override void DestroyNow()
         {
             for (int i = transform.childCount - 1; i >= 0; i--)
@@ -256,7 +218,6 @@ namespace UnityEngine
             base.DestroyNow();
         }
 
-        /// <summary>Copies this object, its components and its children; Awake waits for RemapAndWake.</summary>
         internal GameObject CloneHierarchy(Transform parent, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(name, true, transform.GetType());
@@ -290,7 +251,6 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>Serialized state: public and [SerializeField] fields of the scripts, all fields of the stand-in's own components.</summary>
         static void CopyFields(Component from, Component to)
         {
             for (Type t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
@@ -327,7 +287,6 @@ namespace UnityEngine
             return value;
         }
 
-        /// <summary>Points the copies' references to objects of the copied hierarchy at their copies, then wakes the copy.</summary>
         internal void RemapAndWake(Dictionary<Object, Object> map)
         {
             foreach (Object o in map.Values)

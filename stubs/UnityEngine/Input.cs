@@ -19,11 +19,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
 
-        public static bool mousePresent
-        {
-            get { return true; }
-        }
-
         public static int touchCount
         {
             get { return touchList.Count; }
@@ -64,20 +59,9 @@ namespace UnityEngine
             return keysNow.Contains(key) && !keysBefore.Contains(key);
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return !keysNow.Contains(key) && keysBefore.Contains(key);
-        }
-
         public static float GetAxis(string axisName)
         {
             return axes.TryGetValue(axisName, out float v) ? v : 0f;
-        }
-
-        public static float GetAxisRaw(string axisName)
-        {
-            float v = GetAxis(axisName);
-            return v > 0 ? 1 : v < 0 ? -1 : 0;
         }
 
         // The host's side: what it sets is seen from the next frame on.
@@ -109,13 +93,11 @@ namespace UnityEngine
             axes[axisName] = value;
         }
 
-        /// <summary>Puts finger id down at (or moves it to) a screen position.</summary>
         public static void SetTouch(int fingerId, Vector2 position)
         {
             fingersSet[fingerId] = position;
         }
 
-        /// <summary>Lifts finger id: its touch is Ended for one frame, then gone.</summary>
         public static void ReleaseTouch(int fingerId)
         {
             fingersSet.Remove(fingerId);
@@ -138,7 +120,6 @@ namespace UnityEngine
             mousePosition = Vector3.zero;
         }
 
-        /// <summary>Takes what the host set as this frame's state, with downs, ups and touch phases against the last frame.</summary>
         internal static void BeginFrame()
         {
             keysBefore = keysNow;

@@ -65,7 +65,6 @@ namespace UnityEngine
             return IsAlive(o);
         }
 
-        /// <summary>Marks the object for destruction at the end of this frame (or after t seconds).</summary>
         public static void Destroy(Object obj, float t = 0f)
         {
             if (!IsAlive(obj))
@@ -83,7 +82,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Takes effect at once: components lose their callbacks, GameObjects leave the scene.</summary>
         internal virtual void DestroyNow()
         {
             destroyed = true;
@@ -135,7 +133,6 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>Clones a GameObject hierarchy with its components (public and serialized fields copied, references into the copied hierarchy remapped), or any other object by a shallow copy.</summary>
         public static Object Instantiate(Object original)
         {
             if (!IsAlive(original))

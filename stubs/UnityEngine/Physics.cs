@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
-        /// <summary>The nearest hit of the ray within maxDistance on a collider whose layer is in layerMask; a ray starting inside a collider misses it.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
         {
             hitInfo = new RaycastHit();
@@ -29,7 +28,6 @@ namespace UnityEngine
             return Raycast(ray, out RaycastHit hit, maxDistance, layerMask);
         }
 
-        /// <summary>Sweeps the capsule (segment point1-point2, radius) along direction up to maxDistance; colliders it already overlaps at the start are not hit.</summary>
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
         {
             Vector3 dir = direction.normalized;
@@ -64,7 +62,6 @@ namespace UnityEngine
             return false;
         }
 
-        /// <summary>True when the capsule overlaps any collider's bounds.</summary>
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers)
         {
             foreach (Collider c in Colliders(layerMask))
@@ -89,7 +86,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The distance from segment a-b to the box (ternary search along the segment).</summary>
         static float SegmentDistance(Vector3 a, Vector3 b, Bounds box)
         {
             float lo = 0, hi = 1;
@@ -129,7 +125,6 @@ namespace UnityEngine
             return false;
         }
 
-        /// <summary>The world box around these local points.</summary>
         internal Bounds WorldBounds(IEnumerable<Vector3> localPoints)
         {
             Matrix4x4 m = transform.localToWorldMatrix;
@@ -170,7 +165,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Slab test in the box's local space; the parameter stays the world distance.</summary>
         internal override bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             hit = new RaycastHit();
@@ -218,7 +212,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Takes its object's MeshFilter mesh when added, as in Unity.</summary>
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh;
@@ -237,7 +230,6 @@ namespace UnityEngine
             get { return sharedMesh == null || sharedMesh.vertices.Length == 0 ? base.bounds : WorldBounds(sharedMesh.vertices); }
         }
 
-        /// <summary>Nearest triangle hit (Moller-Trumbore), both faces.</summary>
         internal override bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             hit = new RaycastHit();

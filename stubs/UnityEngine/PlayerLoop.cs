@@ -73,7 +73,7 @@ namespace UnityEngine
             context.Clear();
             Time.Reset();
             Input.Reset();
-            Random.InitState(0);
+            Random.generator = new System.Random(0);
             Log.Clear();
             GUI.Reset();
             Gizmos.Drawn.Clear();

@@ -12,7 +12,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A named shader; with no renderer every shader is supported.</summary>
     public sealed partial class Shader : Object
     {
         public bool isSupported
@@ -87,7 +86,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Plays nothing: it keeps whether it plays and its wrap mode.</summary>
     public sealed partial class Animation : Behaviour
     {
         public WrapMode wrapMode { get; set; }

@@ -21,7 +21,6 @@ namespace UnityEngine
             return Load(path, typeof(Object));
         }
 
-        /// <summary>path.prefab is a view (a GameObject asset, built once); any other file named path.* is a TextAsset.</summary>
         public static Object Load(string path, Type systemTypeInstance)
         {
             string key = path + ":" + systemTypeInstance.Name;
@@ -85,13 +84,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// A view (prefab) as text: each line is "PATH: Type, Type", PATH the child path under the root ("a/b") or "." for
-    /// the root, the types stand-in or script component types by name; blank lines and lines starting with # are skipped.
-    /// </summary>
     public static partial class View
     {
-        /// <summary>Builds the view as an asset outside the scene (Instantiate puts a copy into the scene).</summary>
         public static GameObject Build(string text, string name)
         {
             GameObject root = GameObject.CreateAsset(name);
@@ -134,7 +128,6 @@ namespace UnityEngine
             return root;
         }
 
-        /// <summary>A component type by full or short name, from any loaded assembly.</summary>
         public static Type FindType(string name)
         {
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())

@@ -43,19 +43,6 @@ namespace UnityEngine
             set { m_LocalRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value); }
-        }
-
-        /// <summary>The scale in world space, from the parents' scales (rotation ignored).</summary>
         public Vector3 lossyScale
         {
             get { return parentTransform == null ? m_LocalScale : Vector3.Scale(parentTransform.lossyScale, m_LocalScale); }
@@ -93,21 +80,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 position)
         {
             return localToWorldMatrix.MultiplyPoint3x4(position);
-        }
-
-        public Vector3 InverseTransformPoint(Vector3 position)
-        {
-            return worldToLocalMatrix.MultiplyPoint3x4(position);
-        }
-
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public void Translate(Vector3 translation)
-        {
-            position += rotation * translation;
         }
 
         public Transform parent
@@ -178,12 +150,6 @@ namespace UnityEngine
             SetSiblingIndex(int.MaxValue);
         }
 
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        /// <summary>The descendant at this path of child names ("a/b"), or null.</summary>
         public Transform Find(string n)
         {
             Transform t = this;
@@ -198,24 +164,11 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.parentTransform)
-            {
-                if (t == parent)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         public IEnumerator GetEnumerator()
         {
             return children.ToArray().GetEnumerator();
         }
 
-        /// <summary>AddComponent of a Transform type (RectTransform) replaces the object's transform, keeping its place.</summary>
         internal Transform ReplaceWith(Type type)
         {
             if (GetType() == type)
@@ -242,7 +195,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A UI transform: anchoredPosition is the local x and y, sizeDelta the rectangle's size about its pivot.</summary>
     public partial class RectTransform : Transform
     {
         public Vector2 sizeDelta = new Vector2(100, 100);

@@ -114,7 +114,6 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Changes isOn on a left click while active and interactable; onValueChanged follows each change.</summary>
     public partial class Toggle : Selectable, IPointerClickHandler
     {
         [Serializable]
@@ -192,7 +191,6 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Dragging moves the content by the pointer's travel since the drag began, on the enabled axes.</summary>
     public partial class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public RectTransform content;
@@ -271,7 +269,6 @@ namespace UnityEngine.UI
     {
         public Texture texture;
 
-        /// <summary>Sizes the rectangle to the texture's pixels.</summary>
         public void SetNativeSize()
         {
             if (texture != null && rectTransform != null)
@@ -286,7 +283,6 @@ namespace UnityEngine
 {
     public static partial class Engine
     {
-        /// <summary>Sends a pointer click to the nearest object at or above go with a click handler, as the event system does.</summary>
         public static void PointerClick(GameObject go, Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var data = new PointerEventData(EventSystems.EventSystem.current) { position = position, pressPosition = position, button = button, clickCount = 1 };
@@ -298,7 +294,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A drag from one screen point to another in steps: begin drag, a drag per step, end drag.</summary>
         public static void PointerDrag(GameObject go, Vector2 from, Vector2 to, int steps)
         {
             var data = new PointerEventData(EventSystems.EventSystem.current) { position = from, pressPosition = from, button = PointerEventData.InputButton.Left, dragging = true };
