@@ -282,6 +282,7 @@ public static class Program
         if (v == null || (v is UnityEngine.Object o && !o)) return "null";
         if (v is float f) return f.ToString("0.####", CultureInfo.InvariantCulture);
         if (v is string s) return "\"" + s + "\"";
+        if (v is Mesh mesh) return mesh.name + " (Mesh, " + mesh.vertices.Length + " vertices" + string.Concat(mesh.colors.GroupBy(c => c).Select(g => ", " + g.Count() + " " + g.Key)) + ")";
         if (v is UnityEngine.Object uo) return uo.name + " (" + uo.GetType().Name + ")";
         if (v is IEnumerable e) return "[" + string.Join(", ", e.Cast<object>().Select(Format)) + "]";
         return Convert.ToString(v, CultureInfo.InvariantCulture);

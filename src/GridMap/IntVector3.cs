@@ -39,6 +39,11 @@ namespace GridMap
             return HashCode.Combine(x, y, z);
         }
 
+        public override string ToString()
+        {
+            return "(" + x + ", " + y + ", " + z + ")";
+        }
+
         public static bool operator ==(IntVector3 a, IntVector3 b)
         {
             return a.Equals(b);
