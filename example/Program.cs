@@ -292,6 +292,7 @@ public static class Program
         if (v is LayerMask mask) return mask.value.ToString();
         if (v is RaycastHit hit) return hit.collider == null ? "no hit" : "hit " + hit.collider.name + " at " + hit.point;
         if (v is string s) return "\"" + s + "\"";
+        if (v is Mesh mesh) return mesh.name + " (Mesh, " + mesh.vertices.Length + " vertices" + string.Concat(mesh.colors.GroupBy(c => c).Select(g => ", " + g.Count() + " " + g.Key)) + ")";
         if (v is UnityEngine.Object uo) return uo.name + " (" + uo.GetType().Name + ")";
         if (v is IEnumerable e) return "[" + string.Join(", ", e.Cast<object>().Select(Format)) + "]";
         return Convert.ToString(v, CultureInfo.InvariantCulture);
