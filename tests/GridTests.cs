@@ -71,7 +71,7 @@ public class GridTests : EngineTest
 
     static void Fill(PathGridMesh grid, int x, int z, int y, int height, bool available)
     {
-        grid.Fill(new GridData { X = (byte)x, Y = (sbyte)y, Z = (byte)z, Height = (byte)height, Color = Color.gray, Available = available, MoveType = MoveType.Ground });
+        grid.Fill(new GridData { X = (byte)x, Y = (sbyte)y, Z = (byte)z, Height = (byte)height, Color = Color.white, Available = available, MoveType = MoveType.Ground });
     }
 
     [Fact]
