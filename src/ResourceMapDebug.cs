@@ -215,7 +215,7 @@ public class ResourceMapCell
 
     void Load()
     {
-
+        DoLoad().WrapErrors();
     }
 
     async Task DoLoad()
