@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public static class GameExtension
+public static partial class GameExtension
 {
     /// <summary>
     /// The first descendant of that name, depth first; inactive ones only when includeInactive.
