@@ -240,17 +240,19 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            for (int i = transform.childCount - 1; i >= 0; i--)
+            // Kept before the components go: the Transform is one of them.
+            Transform t = transform;
+            for (int i = t.childCount - 1; i >= 0; i--)
             {
-                transform.GetChild(i).gameObject.DestroyNow();
+                t.GetChild(i).gameObject.DestroyNow();
             }
             for (int i = components.Count - 1; i >= 0; i--)
             {
                 components[i].DestroyNow();
             }
-            if (transform.parent != null)
+            if (t.parent != null)
             {
-                transform.parent.children.Remove(transform);
+                t.parent.children.Remove(t);
             }
             Engine.objects.Remove(this);
             base.DestroyNow();
