@@ -68,6 +68,8 @@ public static class Program
                 Engine.Frame();
                 break;
             case "uiclick": Engine.PointerClick(Object(w[1], false), Vector2.zero); break;
+            // As the editor wires a button's On Click () list to a public method of a component.
+            case "onclick": object target = Component(Object(w[2], false), w[3]); Object(w[1], false).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => target.GetType().GetMethod(w[4]).Invoke(target, null)); break;
             case "uidrag": Engine.PointerDrag(Object(w[1], false), Vec2(w[2], w[3]), Vec2(w[4], w[5]), w.Length > 6 ? int.Parse(w[6]) : 1); break;
             case "keydown": Input.SetKey(Enum.Parse<KeyCode>(w[1]), true); break;
             case "keyup": Input.SetKey(Enum.Parse<KeyCode>(w[1]), false); break;
