@@ -73,6 +73,7 @@ public static class Program
             case "touch": Input.SetTouch(int.Parse(w[1]), Vec2(w[2], w[3])); break;
             case "untouch": Input.ReleaseTouch(int.Parse(w[1])); break;
             case "run": Engine.RunFrames(w.Length > 1 ? int.Parse(w[1]) : 1); break;
+            case "wait": Wait(int.Parse(w[1])); break;
             case "print": Print(); break;
             default: throw new ArgumentException("unknown command " + w[0]);
         }
@@ -219,6 +220,17 @@ public static class Program
         return a.GetType().Name + " { " + string.Join(", ", a.GetType().GetProperties().Select(p => p.Name + " = " + Format(p.GetValue(a)))) + " }";
     }
 
+    /// <summary>Runs frames, a millisecond apart, for ms milliseconds of real time (for servers to answer).</summary>
+    static void Wait(int ms)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < end)
+        {
+            Engine.Frame();
+            System.Threading.Thread.Sleep(1);
+        }
+    }
+
     static float Number(string s)
     {
         return float.Parse(s, CultureInfo.InvariantCulture);
@@ -277,13 +289,26 @@ public static class Program
             {
                 object v;
                 if (m is FieldInfo f) v = f.GetValue(c);
-                else if (m is PropertyInfo p && p.CanRead && p.GetIndexParameters().Length == 0) v = p.GetValue(c);
+                else if (m is PropertyInfo p && p.CanRead && p.GetIndexParameters().Length == 0) v = Get(p, c);
                 else continue;
                 if (!(v is Delegate) && !(v is UnityEngine.Events.UnityEventBase) && seen.Add(m.Name))
                 {
                     yield return m.Name + " = " + Format(v);
                 }
             }
+        }
+    }
+
+    /// <summary>The property's value, or what its getter throws (as the inspector shows it).</summary>
+    static object Get(PropertyInfo p, Component c)
+    {
+        try
+        {
+            return p.GetValue(c);
+        }
+        catch (TargetInvocationException e)
+        {
+            return e.InnerException.GetType().Name;
         }
     }
 

@@ -3,7 +3,7 @@
 import json, socket, struct, sys
 
 port = int(sys.argv[1]) if len(sys.argv) > 1 else 18090
-payload = json.dumps({"text": "hello from the game server", "items": [1, 2]}).encode()
+payload = json.dumps({"text": "hello from the game server", "items": [1, 2]}, separators=(",", ":")).encode()
 with socket.create_server(("127.0.0.1", port)) as server:
     while True:
         connection, _ = server.accept()

@@ -1,4 +1,4 @@
-// Stand-in for Unity's application services used at start-up: Application (platform, quit with wantsToQuit and quitting, OpenURL, frame-rate settings), RuntimeInitializeOnLoadMethod, SystemInfo, PlayerPrefs, Screen settings, Canvas, RectTransformUtility and the Android Java bridge.
+// Stand-in for Unity's application services used at start-up: Application (platform, quit with wantsToQuit and quitting, OpenURL, frame-rate settings), RuntimeInitializeOnLoadMethod, SystemInfo, PlayerPrefs, Screen settings, Canvas, RectTransformUtility (with Transform.InverseTransformPoint) and the Android Java bridge.
 using System;
 using System.IO;
 using System.Linq;
@@ -163,6 +163,14 @@ namespace UnityEngine
 
     public partial class Canvas : Behaviour
     {
+    }
+
+    public partial class Transform
+    {
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            return worldToLocalMatrix.MultiplyPoint3x4(position);
+        }
     }
 
     public static class RectTransformUtility
