@@ -1,0 +1,302 @@
+// Stand-in for Unity.Entities (preview ECS package): World, EntityManager, entities, ComponentSystem with [Inject] groups.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Unity.Entities
+{
+    public interface IComponentData
+    {
+    }
+
+    public interface ISharedComponentData
+    {
+    }
+
+    public struct Entity
+    {
+        public int Index;
+    }
+
+    public struct ComponentType
+    {
+        public Type Type;
+
+        public static implicit operator ComponentType(Type type)
+        {
+            return new ComponentType { Type = type };
+        }
+    }
+
+    public struct EntityArchetype
+    {
+        internal ComponentType[] Types;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class InjectAttribute : Attribute
+    {
+    }
+
+    /// <summary>Puts the system before SystemType in the world's update order.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class UpdateBeforeAttribute : Attribute
+    {
+        public Type SystemType { get; }
+
+        public UpdateBeforeAttribute(Type systemType)
+        {
+            SystemType = systemType;
+        }
+    }
+
+    /// <summary>The entities of an injected group, in the group's order.</summary>
+    public struct EntityArray
+    {
+        readonly List<Entity> entities;
+
+        internal EntityArray(List<Entity> entities)
+        {
+            this.entities = entities;
+        }
+
+        public Entity this[int index] => entities[index];
+    }
+
+    /// <summary>The T of each entity of an injected group; a write goes back to the entity.</summary>
+    public struct ComponentDataArray<T> where T : struct, IComponentData
+    {
+        readonly EntityManager manager;
+        readonly List<Entity> entities;
+
+        internal ComponentDataArray(EntityManager manager, List<Entity> entities)
+        {
+            this.manager = manager;
+            this.entities = entities;
+        }
+
+        public T this[int index]
+        {
+            get => manager.GetComponentData<T>(entities[index]);
+            set => manager.SetComponentData(entities[index], value);
+        }
+    }
+
+    /// <summary>Entities and their components, each component stored by its type.</summary>
+    public class EntityManager
+    {
+        readonly SortedDictionary<int, Dictionary<Type, object>> entities = new SortedDictionary<int, Dictionary<Type, object>>();
+        int nextIndex = 1;
+
+        public EntityArchetype CreateArchetype(params ComponentType[] types)
+        {
+            return new EntityArchetype { Types = types };
+        }
+
+        public Entity CreateEntity(EntityArchetype archetype)
+        {
+            var components = new Dictionary<Type, object>();
+            foreach (ComponentType type in archetype.Types)
+            {
+                components[type.Type] = Activator.CreateInstance(type.Type);
+            }
+            Entity entity = new Entity { Index = nextIndex++ };
+            entities[entity.Index] = components;
+            return entity;
+        }
+
+        public void DestroyEntity(Entity entity)
+        {
+            entities.Remove(entity.Index);
+        }
+
+        /// <summary>Every live entity (an array here, not a NativeArray).</summary>
+        public Entity[] GetAllEntities()
+        {
+            return entities.Keys.Select(index => new Entity { Index = index }).ToArray();
+        }
+
+        public bool HasComponent<T>(Entity entity)
+        {
+            return entities.TryGetValue(entity.Index, out var components) && components.ContainsKey(typeof(T));
+        }
+
+        public T GetComponentData<T>(Entity entity) where T : struct, IComponentData
+        {
+            return (T)entities[entity.Index][typeof(T)];
+        }
+
+        public void SetComponentData<T>(Entity entity, T componentData) where T : struct, IComponentData
+        {
+            entities[entity.Index][typeof(T)] = componentData;
+        }
+
+        public void AddComponentData<T>(Entity entity, T componentData) where T : struct, IComponentData
+        {
+            entities[entity.Index][typeof(T)] = componentData;
+        }
+
+        public T GetSharedComponentData<T>(Entity entity) where T : struct, ISharedComponentData
+        {
+            return (T)entities[entity.Index][typeof(T)];
+        }
+
+        public void AddSharedComponentData<T>(Entity entity, T componentData) where T : struct, ISharedComponentData
+        {
+            entities[entity.Index][typeof(T)] = componentData;
+        }
+
+        /// <summary>The entities that hold all of types, in the order they were made.</summary>
+        internal List<Entity> Query(ComponentType[] types)
+        {
+            return entities.Where(pair => types.All(type => pair.Value.ContainsKey(type.Type))).Select(pair => new Entity { Index = pair.Key }).ToList();
+        }
+    }
+
+    /// <summary>Records changes during a system's update and makes them after it.</summary>
+    public class EntityCommandBuffer
+    {
+        readonly List<Action<EntityManager>> commands = new List<Action<EntityManager>>();
+
+        public void DestroyEntity(Entity entity)
+        {
+            commands.Add(manager => manager.DestroyEntity(entity));
+        }
+
+        internal void Playback(EntityManager manager)
+        {
+            foreach (Action<EntityManager> command in commands)
+            {
+                command(manager);
+            }
+        }
+    }
+
+    public abstract class ComponentSystem
+    {
+        protected EntityCommandBuffer PostUpdateCommands { get; private set; }
+
+        protected abstract void OnUpdate();
+
+        internal void Update(EntityManager manager)
+        {
+            InjectGroups(manager);
+            PostUpdateCommands = new EntityCommandBuffer();
+            OnUpdate();
+            PostUpdateCommands.Playback(manager);
+        }
+
+        /// <summary>
+        /// Fills each [Inject] group struct with the entities that hold all its ComponentDataArray types: Length,
+        /// EntityArray and the arrays.
+        /// </summary>
+        void InjectGroups(EntityManager manager)
+        {
+            const BindingFlags instanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            foreach (FieldInfo groupField in GetType().GetFields(instanceFields).Where(f => f.IsDefined(typeof(InjectAttribute))))
+            {
+                FieldInfo[] members = groupField.FieldType.GetFields(instanceFields);
+                ComponentType[] types = members.Where(m => m.FieldType.IsGenericType && m.FieldType.GetGenericTypeDefinition() == typeof(ComponentDataArray<>))
+                    .Select(m => (ComponentType)m.FieldType.GetGenericArguments()[0]).ToArray();
+                List<Entity> found = manager.Query(types);
+                object group = Activator.CreateInstance(groupField.FieldType);
+                foreach (FieldInfo member in members)
+                {
+                    if (member.Name == "Length")
+                    {
+                        member.SetValue(group, found.Count);
+                    }
+                    else if (member.FieldType == typeof(EntityArray))
+                    {
+                        member.SetValue(group, new EntityArray(found));
+                    }
+                    else if (types.Any(type => member.FieldType == typeof(ComponentDataArray<>).MakeGenericType(type.Type)))
+                    {
+                        member.SetValue(group, Activator.CreateInstance(member.FieldType, instanceFields, null, new object[] { manager, found }, null));
+                    }
+                }
+                groupField.SetValue(this, group);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A world holds an EntityManager and every ComponentSystem of the loaded assemblies, and updates the systems
+    /// (UpdateBefore honoured) once a frame.
+    /// </summary>
+    public class World
+    {
+        static World active;
+
+        readonly Dictionary<Type, object> managers = new Dictionary<Type, object>();
+        readonly List<ComponentSystem> systems = new List<ComponentSystem>();
+
+        /// <summary>The default world, made with its systems on first use (as Unity makes it at start).</summary>
+        public static World Active
+        {
+            get
+            {
+                if (active == null)
+                {
+                    active = new World();
+                }
+                return active;
+            }
+        }
+
+        World()
+        {
+            managers[typeof(EntityManager)] = new EntityManager();
+            Assembly entities = typeof(World).Assembly;
+            List<Type> order = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a == entities || a.GetReferencedAssemblies().Any(r => r.FullName == entities.FullName))
+                .SelectMany(a => a.GetTypes())
+                .Where(t => t.IsSubclassOf(typeof(ComponentSystem)) && !t.IsAbstract)
+                .OrderBy(t => t.FullName).ToList();
+            foreach (Type type in order.ToArray())
+            {
+                UpdateBeforeAttribute before = type.GetCustomAttribute<UpdateBeforeAttribute>();
+                if (before != null && order.IndexOf(type) > order.IndexOf(before.SystemType))
+                {
+                    order.Remove(type);
+                    order.Insert(order.IndexOf(before.SystemType), type);
+                }
+            }
+            foreach (Type type in order)
+            {
+                var system = (ComponentSystem)Activator.CreateInstance(type, true);
+                managers[type] = system;
+                systems.Add(system);
+            }
+        }
+
+        public T GetOrCreateManager<T>() where T : class
+        {
+            if (!managers.TryGetValue(typeof(T), out object manager))
+            {
+                manager = Activator.CreateInstance(typeof(T), true);
+                managers[typeof(T)] = manager;
+            }
+            return (T)manager;
+        }
+
+        /// <summary>One frame: the systems in order, each followed by its PostUpdateCommands, then the attached children.</summary>
+        internal void Update()
+        {
+            EntityManager manager = GetOrCreateManager<EntityManager>();
+            Unity.Transforms.AttachFollower.RecordNewOffsets(manager);
+            foreach (ComponentSystem system in systems)
+            {
+                system.Update(manager);
+            }
+            Unity.Transforms.AttachFollower.FollowParents(manager);
+        }
+
+        /// <summary>Drops the default world (the only one here); the next use of Active makes a new one.</summary>
+        public static void DisposeAllWorlds()
+        {
+            active = null;
+        }
+    }
+}
