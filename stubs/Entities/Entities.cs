@@ -240,9 +240,15 @@ namespace Unity.Entities
                 if (active == null)
                 {
                     active = new World();
+                    UnityEngine.Engine.UpdateHooks.Add(active.Update);
                 }
                 return active;
             }
+        }
+
+        static World()
+        {
+            UnityEngine.Engine.ResetHooks.Add(DisposeAllWorlds);
         }
 
         World()
@@ -271,14 +277,10 @@ namespace Unity.Entities
             }
         }
 
+        /// <summary>The world's EntityManager or one of its systems.</summary>
         public T GetOrCreateManager<T>() where T : class
         {
-            if (!managers.TryGetValue(typeof(T), out object manager))
-            {
-                manager = Activator.CreateInstance(typeof(T), true);
-                managers[typeof(T)] = manager;
-            }
-            return (T)manager;
+            return (T)managers[typeof(T)];
         }
 
         /// <summary>One frame: the systems in order, each followed by its PostUpdateCommands, then the attached children.</summary>
@@ -296,6 +298,7 @@ namespace Unity.Entities
         /// <summary>Drops the default world (the only one here); the next use of Active makes a new one.</summary>
         public static void DisposeAllWorlds()
         {
+            UnityEngine.Engine.UpdateHooks.Remove(active == null ? null : active.Update);
             active = null;
         }
     }

@@ -244,13 +244,13 @@ namespace UnityEngine
             {
                 transform.GetChild(i).gameObject.DestroyNow();
             }
-            for (int i = components.Count - 1; i >= 0; i--)
-            {
-                components[i].DestroyNow();
-            }
             if (transform.parent != null)
             {
                 transform.parent.children.Remove(transform);
+            }
+            for (int i = components.Count - 1; i >= 0; i--)
+            {
+                components[i].DestroyNow();
             }
             Engine.objects.Remove(this);
             base.DestroyNow();
