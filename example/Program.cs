@@ -173,7 +173,7 @@ public static class Program
         }
     }
 
-    /// <summary>A value of the type from text: number, bool, text, x,y[,z[,w]], enum name, "view:Name", an object by path, a named asset (Shader.Find), or for a delegate a handler that logs its calls.</summary>
+    /// <summary>A value of the type from text: number, bool, text, x,y[,z[,w]], enum name, "view:Name", an object by path, a named asset (Shader.Find; a new Mesh; a Material of that shader), or for a delegate a handler that logs its calls.</summary>
     static object Parse(Type type, string text, string label)
     {
         if (type == typeof(string)) return text;
@@ -188,6 +188,8 @@ public static class Program
         if (typeof(Delegate).IsAssignableFrom(type)) return Logger(type, label);
         if (text == "null") return null;
         if (text.StartsWith("view:")) return Resources.Load(text.Substring(5), typeof(GameObject));
+        if (type == typeof(Mesh)) return new Mesh { name = text };
+        if (type == typeof(Material)) return new Material(Shader.Find(text));
         GameObject go = FindPath(text);
         if (go != null) return type.IsInstanceOfType(go) ? go : go.GetComponent(type);
         MethodInfo find = type.GetMethod("Find", BindingFlags.Public | BindingFlags.Static, new[] { typeof(string) });
@@ -232,6 +234,10 @@ public static class Program
         foreach (string drawn in Gizmos.Drawn.Concat(Debug.Lines))
         {
             Console.WriteLine("  drawn " + drawn);
+        }
+        foreach (string entity in Unity.Entities.World.EntityLines())
+        {
+            Console.WriteLine("  " + entity);
         }
     }
 

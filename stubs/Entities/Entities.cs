@@ -147,6 +147,21 @@ namespace Unity.Entities
             entities[entity.Index][typeof(T)] = componentData;
         }
 
+        /// <summary>For the host's scene print: one line per entity, its components with their fields.</summary>
+        internal IEnumerable<string> Lines()
+        {
+            return entities.Select(pair => "entity " + pair.Key + ": " + string.Join(", ", pair.Value.Values.Select(c =>
+                c.GetType().Name + string.Concat(c.GetType().GetFields().Select(f => " " + f.Name + "=" + Describe(f.GetValue(c)))))));
+        }
+
+        static string Describe(object value)
+        {
+            if (value is Mathematics.float3 v) return ((UnityEngine.Vector3)v).ToString();
+            if (value is Entity e) return "entity " + e.Index;
+            if (value is UnityEngine.Material m) return "material " + m.color;
+            return value is UnityEngine.Object o ? "\"" + o.name + "\"" : Convert.ToString(value);
+        }
+
         /// <summary>The entities that hold all of types, in the order they were made.</summary>
         internal List<Entity> Query(ComponentType[] types)
         {
@@ -293,6 +308,12 @@ namespace Unity.Entities
                 system.Update(manager);
             }
             Unity.Transforms.AttachFollower.FollowParents(manager);
+        }
+
+        /// <summary>For the host's scene print: the entities of the active world, if one was made.</summary>
+        public static IEnumerable<string> EntityLines()
+        {
+            return active == null ? Enumerable.Empty<string>() : active.GetOrCreateManager<EntityManager>().Lines();
         }
 
         /// <summary>Drops the default world (the only one here); the next use of Active makes a new one.</summary>
