@@ -39,7 +39,6 @@ namespace Unity.Entities
     {
     }
 
-    /// <summary>Puts the system before SystemType in the world's update order.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class UpdateBeforeAttribute : Attribute
     {
@@ -51,7 +50,6 @@ namespace Unity.Entities
         }
     }
 
-    /// <summary>The entities of an injected group, in the group's order.</summary>
     public struct EntityArray
     {
         readonly List<Entity> entities;
@@ -83,7 +81,6 @@ namespace Unity.Entities
         }
     }
 
-    /// <summary>Entities and their components, each component stored by its type.</summary>
     public class EntityManager
     {
         readonly SortedDictionary<int, Dictionary<Type, object>> entities = new SortedDictionary<int, Dictionary<Type, object>>();
@@ -292,7 +289,6 @@ namespace Unity.Entities
             }
         }
 
-        /// <summary>The world's EntityManager or one of its systems.</summary>
         public T GetOrCreateManager<T>() where T : class
         {
             return (T)managers[typeof(T)];
