@@ -162,6 +162,14 @@ public static class Program
     static void SetMember(MemberInfo m, object target, string text)
     {
         Type type = m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
+        if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(type))
+        {
+            // An event gets a listener that logs its calls, as one wired in the editor would.
+            object e = m is FieldInfo ef ? ef.GetValue(target) : ((PropertyInfo)m).GetValue(target);
+            MethodInfo add = type.GetMethod("AddListener");
+            add.Invoke(e, new object[] { Logger(add.GetParameters()[0].ParameterType, text) });
+            return;
+        }
         object value = Parse(type, text, m.Name);
         if (m is FieldInfo fi)
         {
@@ -207,7 +215,17 @@ public static class Program
 
     static void LogCall(string label, object[] args)
     {
-        Debug.Log(label + "(" + string.Join(", ", args.Select(Format)) + ")");
+        Debug.Log(label + "(" + string.Join(", ", args.Select(Details)) + ")");
+    }
+
+    /// <summary>An argument, with the public properties of a plain class (event data) spelled out.</summary>
+    static string Details(object a)
+    {
+        if (a == null || a is string || a.GetType().IsValueType || a is UnityEngine.Object)
+        {
+            return Format(a);
+        }
+        return a.GetType().Name + " { " + string.Join(", ", a.GetType().GetProperties().Select(p => p.Name + " = " + Format(p.GetValue(a)))) + " }";
     }
 
     static float Number(string s)
@@ -287,6 +305,8 @@ public static class Program
     {
         if (v == null || (v is UnityEngine.Object o && !o)) return "null";
         if (v is float f) return f.ToString("0.####", CultureInfo.InvariantCulture);
+        if (v is LayerMask mask) return mask.value.ToString();
+        if (v is RaycastHit hit) return hit.collider == null ? "no hit" : "hit " + hit.collider.name + " at " + hit.point;
         if (v is string s) return "\"" + s + "\"";
         if (v is UnityEngine.Object uo) return uo.name + " (" + uo.GetType().Name + ")";
         if (v is IEnumerable e) return "[" + string.Join(", ", e.Cast<object>().Select(Format)) + "]";
