@@ -191,6 +191,8 @@ public static class Program
         if (typeof(Delegate).IsAssignableFrom(type)) return Logger(type, label);
         if (text == "null") return null;
         if (text.StartsWith("view:")) return Resources.Load(text.Substring(5), typeof(GameObject));
+        if (type == typeof(Mesh)) return new Mesh { name = text };
+        if (type == typeof(Material)) return new Material(Shader.Find(text));
         GameObject go = FindPath(text);
         if (go != null) return type.IsInstanceOfType(go) ? go : go.GetComponent(type);
         MethodInfo find = type.GetMethod("Find", BindingFlags.Public | BindingFlags.Static, new[] { typeof(string) });
@@ -243,6 +245,10 @@ public static class Program
         foreach (string drawn in Gizmos.Drawn.Concat(Debug.Lines))
         {
             Console.WriteLine("  drawn " + drawn);
+        }
+        foreach (string entity in Unity.Entities.World.EntityLines())
+        {
+            Console.WriteLine("  " + entity);
         }
     }
 
