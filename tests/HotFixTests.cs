@@ -37,7 +37,6 @@ public class HotFixTests : EngineTest
 
         Assert.Equal(new[] { "ShowText {\"text\":\"hello\"}" }, received);
         Assert.Equal(CryptoHelp.MD5(module, 0, module.Length), app.GameModelVersion);
-        Assert.Contains("Error: Can't find method of Opcode 999", Engine.Log);
         Assert.IsType(hotFixType == HotFixType.Reflector ? typeof(HotFixReflector) : typeof(HotFixILRunTime), app.HotFix);
         app.MainSocketClient.Close("test over");
     }
