@@ -18,14 +18,6 @@ namespace UnityEngine.Events
             listeners.Clear();
         }
 
-        /// <summary>Calls the listeners in the order added, on a copy so a listener may add or remove others.</summary>
-        protected void InvokeAll(params object[] args)
-        {
-            foreach (Delegate d in listeners.ToArray())
-            {
-                d.DynamicInvoke(args);
-            }
-        }
     }
 
     [Serializable]
@@ -33,7 +25,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) { listeners.Add(call); }
         public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void Invoke() { InvokeAll(); }
+        public void Invoke() { foreach (UnityAction d in listeners.ToArray()) d(); }
     }
 
     [Serializable]
@@ -41,7 +33,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void Invoke(T0 arg0) { InvokeAll(arg0); }
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in listeners.ToArray()) d(arg0); }
     }
 }
 
@@ -122,7 +114,6 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Changes isOn on a left click while active and interactable; onValueChanged follows each change.</summary>
     public partial class Toggle : Selectable, IPointerClickHandler
     {
         [Serializable]
@@ -200,7 +191,6 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Dragging moves the content by the pointer's travel since the drag began, on the enabled axes.</summary>
     public partial class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public RectTransform content;
@@ -279,7 +269,6 @@ namespace UnityEngine.UI
     {
         public Texture texture;
 
-        /// <summary>Sizes the rectangle to the texture's pixels.</summary>
         public void SetNativeSize()
         {
             if (texture != null && rectTransform != null)
@@ -294,7 +283,6 @@ namespace UnityEngine
 {
     public static partial class Engine
     {
-        /// <summary>Sends a pointer click to the nearest object at or above go with a click handler, as the event system does.</summary>
         public static void PointerClick(GameObject go, Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var data = new PointerEventData(EventSystems.EventSystem.current) { position = position, pressPosition = position, button = button, clickCount = 1 };
@@ -306,7 +294,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A drag from one screen point to another in steps: begin drag, a drag per step, end drag.</summary>
         public static void PointerDrag(GameObject go, Vector2 from, Vector2 to, int steps)
         {
             var data = new PointerEventData(EventSystems.EventSystem.current) { position = from, pressPosition = from, button = PointerEventData.InputButton.Left, dragging = true };
