@@ -937,7 +937,7 @@ public class GameApplication : MonoBehaviour
     {
         using (MemoryStream ms = new MemoryStream(bytes, index, count))
         {
-            ProtoBuf.ProtoReader reader = new ProtoBuf.ProtoReader(ms);
+            ProtoBuf.ProtoReader reader = ProtoBuf.ProtoReader.Create(ms, null, null);
             int times = 0;
             int fieldNumber;
             while ((fieldNumber = reader.ReadFieldHeader()) != 0)

@@ -89,7 +89,7 @@ public class HotFixTests : EngineTest
         string configRoot = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
         free.Stop();
         File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "ClientConfig.txt"),
-            "{\"ClientVersion\":1,\"HotFixType\":" + (int)hotFixType + ",\"ConfigURL\":[\"" + configRoot + "api/getclientconfig\"]}");
+            "{\"ClientVersion\":1,\"HotFixType\":" + (int)hotFixType + ",\"ConfigURL\":[\"" + configRoot + "api/getclientconfig\",\"" + configRoot + "api/getclientconfig\"]}");
         byte[] answer = Encoding.UTF8.GetBytes("{\"data\":{\"WebRoot\":\"" + configRoot + "\",\"PublishVersion\":0,\"MainServerIP\":\"127.0.0.1\",\"MainServerPort\":" + gamePort + "}}");
         configServer.Prefixes.Add(configRoot);
         configServer.Start();
