@@ -5,9 +5,6 @@ using UnityEngine;
 
 public static partial class AwaitExtensions
 {
-    /// <summary>
-    /// Runs the task unobserved and logs the exception it ends with.
-    /// </summary>
     public static async void WrapErrors(this Task task)
     {
         try

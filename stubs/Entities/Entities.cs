@@ -62,7 +62,6 @@ namespace Unity.Entities
         public Entity this[int index] => entities[index];
     }
 
-    /// <summary>The T of each entity of an injected group; a write goes back to the entity.</summary>
     public struct ComponentDataArray<T> where T : struct, IComponentData
     {
         readonly EntityManager manager;
@@ -108,7 +107,6 @@ namespace Unity.Entities
             entities.Remove(entity.Index);
         }
 
-        /// <summary>Every live entity (an array here, not a NativeArray).</summary>
         public Entity[] GetAllEntities()
         {
             return entities.Keys.Select(index => new Entity { Index = index }).ToArray();
@@ -144,7 +142,6 @@ namespace Unity.Entities
             entities[entity.Index][typeof(T)] = componentData;
         }
 
-        /// <summary>For the host's scene print: one line per entity, its components with their fields.</summary>
         internal IEnumerable<string> Lines()
         {
             return entities.Select(pair => "entity " + pair.Key + ": " + string.Join(", ", pair.Value.Values.Select(c =>
@@ -159,14 +156,12 @@ namespace Unity.Entities
             return value is UnityEngine.Object o ? "\"" + o.name + "\"" : Convert.ToString(value);
         }
 
-        /// <summary>The entities that hold all of types, in the order they were made.</summary>
         internal List<Entity> Query(ComponentType[] types)
         {
             return entities.Where(pair => types.All(type => pair.Value.ContainsKey(type.Type))).Select(pair => new Entity { Index = pair.Key }).ToList();
         }
     }
 
-    /// <summary>Records changes during a system's update and makes them after it.</summary>
     public class EntityCommandBuffer
     {
         readonly List<Action<EntityManager>> commands = new List<Action<EntityManager>>();
@@ -199,10 +194,6 @@ namespace Unity.Entities
             PostUpdateCommands.Playback(manager);
         }
 
-        /// <summary>
-        /// Fills each [Inject] group struct with the entities that hold all its ComponentDataArray types: Length,
-        /// EntityArray and the arrays.
-        /// </summary>
         void InjectGroups(EntityManager manager)
         {
             const BindingFlags instanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -233,10 +224,6 @@ namespace Unity.Entities
         }
     }
 
-    /// <summary>
-    /// A world holds an EntityManager and every ComponentSystem of the loaded assemblies, and updates the systems
-    /// (UpdateBefore honoured) once a frame.
-    /// </summary>
     public class World
     {
         static World active;
@@ -244,7 +231,6 @@ namespace Unity.Entities
         readonly Dictionary<Type, object> managers = new Dictionary<Type, object>();
         readonly List<ComponentSystem> systems = new List<ComponentSystem>();
 
-        /// <summary>The default world, made with its systems on first use (as Unity makes it at start).</summary>
         public static World Active
         {
             get
@@ -294,7 +280,6 @@ namespace Unity.Entities
             return (T)managers[typeof(T)];
         }
 
-        /// <summary>One frame: the systems in order, each followed by its PostUpdateCommands, then the attached children.</summary>
         internal void Update()
         {
             EntityManager manager = GetOrCreateManager<EntityManager>();
@@ -306,13 +291,11 @@ namespace Unity.Entities
             Unity.Transforms.AttachFollower.FollowParents(manager);
         }
 
-        /// <summary>For the host's scene print: the entities of the active world, if one was made.</summary>
         public static IEnumerable<string> EntityLines()
         {
             return active == null ? Enumerable.Empty<string>() : active.GetOrCreateManager<EntityManager>().Lines();
         }
 
-        /// <summary>Drops the default world (the only one here); the next use of Active makes a new one.</summary>
         public static void DisposeAllWorlds()
         {
             UnityEngine.Engine.UpdateHooks.Remove(active == null ? null : active.Update);

@@ -14,10 +14,6 @@ namespace Unity.Transforms
         public float3 Value;
     }
 
-    /// <summary>
-    /// An entity of its own that ties Child to Parent: from the frame it is made, the child's Position is kept at
-    /// the offset it then had from the parent's Position.
-    /// </summary>
     public struct Attach : IComponentData
     {
         public Entity Parent;
@@ -33,7 +29,6 @@ namespace Unity.Transforms
     {
         static readonly ComponentType[] attachTypes = { typeof(Attach) };
 
-        /// <summary>Before the systems run: records the offset of each new Attach.</summary>
         internal static void RecordNewOffsets(EntityManager manager)
         {
             foreach (Entity e in manager.Query(attachTypes))
@@ -47,7 +42,6 @@ namespace Unity.Transforms
             }
         }
 
-        /// <summary>After the systems ran: puts each child at its parent's Position plus the offset.</summary>
         internal static void FollowParents(EntityManager manager)
         {
             foreach (Entity e in manager.Query(attachTypes))

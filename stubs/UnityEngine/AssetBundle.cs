@@ -6,16 +6,11 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// An asset is named by its entry's file name less the extension: a .prefab entry is a view (GameObject), a .png or
-    /// .jpg one an image (Texture2D), any entry a TextAsset of its bytes.
-    /// </summary>
     public sealed partial class AssetBundle : Object
     {
         readonly Dictionary<string, byte[]> entries = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         readonly List<Object> loaded = new List<Object>();
 
-        /// <summary>Null, with an error logged, when there is no such file or folder.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
             var bundle = new AssetBundle { name = Path.GetFileName(path) };
@@ -83,7 +78,6 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>Frees the bundle; with unloadAllLoadedObjects the assets loaded from it are destroyed too.</summary>
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects)
@@ -100,7 +94,6 @@ namespace UnityEngine
 
     public sealed partial class Texture2D
     {
-        /// <summary>Reads the width and height of PNG or JPEG data; false for other data.</summary>
         public bool LoadImage(byte[] data)
         {
             if (data.Length > 24 && data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
@@ -109,7 +102,6 @@ namespace UnityEngine
                 height = BigEndian(data, 20, 4);
                 return true;
             }
-            // JPEG: walk the segments to the frame header (SOF0 to SOF15 but DHT, JPG and DAC).
             for (int i = 2; data.Length > 1 && data[0] == 0xFF && data[1] == 0xD8 && i + 8 < data.Length; i += 2 + BigEndian(data, i + 2, 2))
             {
                 byte marker = data[i + 1];

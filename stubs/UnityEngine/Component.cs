@@ -51,14 +51,6 @@ namespace UnityEngine
             return gameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public void SendMessage(string methodName, object value = null)
-        {
-            foreach (MonoBehaviour b in gameObject.GetComponents<MonoBehaviour>())
-            {
-                Engine.Call(b, methodName, value == null ? new object[0] : new[] { value });
-            }
-        }
-
         internal virtual void OnAdded()
         {
         }
@@ -123,25 +115,6 @@ namespace UnityEngine
             Engine.coroutines.Add(co);
             co.Step();
             return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.finished = true;
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in Engine.coroutines)
-            {
-                if (co.owner == this && co.Root == routine)
-                {
-                    co.finished = true;
-                }
-            }
         }
 
         public void StopAllCoroutines()

@@ -31,7 +31,6 @@ namespace UnityEngine
 
     public partial class Transform
     {
-        /// <summary>Turns forward towards worldPosition, keeping no roll (up stays on the world's up side).</summary>
         public void LookAt(Vector3 worldPosition)
         {
             Vector3 f = (worldPosition - position).normalized;

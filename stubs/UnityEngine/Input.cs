@@ -29,11 +29,6 @@ namespace UnityEngine
             get { return touchList.ToArray(); }
         }
 
-        public static Touch GetTouch(int index)
-        {
-            return touchList[index];
-        }
-
         public static bool GetMouseButton(int button)
         {
             return buttonsNow[button];
@@ -49,11 +44,6 @@ namespace UnityEngine
             return !buttonsNow[button] && buttonsBefore[button];
         }
 
-        public static bool GetKey(KeyCode key)
-        {
-            return keysNow.Contains(key);
-        }
-
         public static bool GetKeyDown(KeyCode key)
         {
             return keysNow.Contains(key) && !keysBefore.Contains(key);
@@ -63,8 +53,6 @@ namespace UnityEngine
         {
             return axes.TryGetValue(axisName, out float v) ? v : 0f;
         }
-
-        // The host's side: what it sets is seen from the next frame on.
 
         public static void SetMousePosition(Vector2 position)
         {

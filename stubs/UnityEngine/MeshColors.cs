@@ -29,7 +29,6 @@ namespace UnityEngine
 
     public sealed partial class Mesh
     {
-        /// <summary>One colour for each vertex.</summary>
         public Color[] colors = new Color[0];
 
         public void Clear()

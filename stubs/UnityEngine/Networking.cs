@@ -10,10 +10,6 @@ namespace UnityEngine
 {
     public static partial class Engine
     {
-        /// <summary>
-        /// Host names that requests reach on this machine instead, e.g. "cn.bing.com=127.0.0.1:8000" (pairs split by
-        /// spaces); such a URL is sent over plain http to that address, path and query kept.
-        /// </summary>
         public static string WebHosts = "";
 
         internal static void Post(Action a)
@@ -56,7 +52,6 @@ namespace UnityEngine.Networking
             return new UnityWebRequest { url = uri };
         }
 
-        /// <summary>Starts the request; the operation completes on the player loop.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var operation = new UnityWebRequestAsyncOperation();

@@ -39,7 +39,6 @@ namespace UnityEngine
                     continue;
                 }
                 float reach = Math.Min(maxDistance, 1e6f);
-                // The distance from the moved segment to the box is convex in the travel, so its minimum is found by ternary search.
                 float lo = 0, hi = reach;
                 for (int i = 0; i < 80; i++)
                 {

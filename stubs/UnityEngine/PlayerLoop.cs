@@ -9,11 +9,6 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// The host's side of the stand-in engine: the scene, the frame loop and the settings.
-    /// A frame: Start of new scripts, FixedUpdate, Update, the UpdateHooks, coroutines, async continuations,
-    /// LateUpdate, OnGUI and OnDrawGizmos, end-of-frame coroutines, then Destroy takes effect.
-    /// </summary>
     public static partial class Engine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
@@ -22,32 +17,14 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
         static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
         static readonly LoopContext context = new LoopContext();
-
-        /// <summary>Outside per-frame systems (the ECS world): each is called once per frame, after the scripts' Update.</summary>
         public static readonly List<Action> UpdateHooks = new List<Action>();
-
-        /// <summary>Called by Reset, after the scene is cleared: outside stand-ins reset their own statics here.</summary>
         public static readonly List<Action> ResetHooks = new List<Action>();
-
-        /// <summary>Seconds that each frame advances Time.time (also the fixed step: one FixedUpdate a frame).</summary>
         public static float FrameTime = 0.02f;
-
-        /// <summary>Application.dataPath: the environment variable GAME_DATA_PATH, else the src folder of this checkout.</summary>
         public static string DataPath;
-
-        /// <summary>Application.persistentDataPath: the environment variable GAME_PERSISTENT_DATA_PATH, else a folder under the system temp folder.</summary>
         public static string PersistentDataPath;
-
-        /// <summary>The folder Resources.Load reads: the environment variable GAME_RESOURCES_PATH, else src/Resources of this checkout.</summary>
         public static string ResourcesPath;
-
-        /// <summary>Every log line (type and message), in order.</summary>
         public static readonly List<string> Log = new List<string>();
-
-        /// <summary>Called with each log line as it comes (the example prints them).</summary>
         public static Action<string> LogWriter;
-
-        /// <summary>Set by Application.Quit.</summary>
         public static bool QuitRequested;
 
         static Engine()
@@ -55,7 +32,6 @@ namespace UnityEngine
             ResetSettings();
         }
 
-        /// <summary>Empties the scene (without callbacks) and resets time, input, log, records and settings.</summary>
         public static void Reset()
         {
             foreach (GameObject go in objects.ToArray())
@@ -99,7 +75,6 @@ namespace UnityEngine
             Screen.SetResolution(1280, 720, false);
         }
 
-        /// <summary>The src folder of the checkout that holds the current folder or this program.</summary>
         static string FindSourceFolder()
         {
             foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
@@ -115,7 +90,6 @@ namespace UnityEngine
             return Directory.GetCurrentDirectory();
         }
 
-        /// <summary>Runs n frames.</summary>
         public static void RunFrames(int n)
         {
             for (int i = 0; i < n; i++)
@@ -124,13 +98,11 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Installs the loop's SynchronizationContext on this thread, so awaits in scripts resume on the loop.</summary>
         public static void UseLoopContext()
         {
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        /// <summary>Runs one frame of the player loop.</summary>
         public static void Frame()
         {
             UseLoopContext();
@@ -188,7 +160,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Calls a script's message method (private ones of base classes too), logging what it throws.</summary>
         public static object Call(MonoBehaviour b, string message, params object[] args)
         {
             MethodInfo m = FindMethod(b.GetType(), message, args.Length);
@@ -239,7 +210,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Brings a script's Awake/OnEnable/OnDisable state in line with its object and enabled flag.</summary>
         internal static void Refresh(MonoBehaviour b)
         {
             if (b.destroyed || !b.gameObject.inScene)
@@ -302,7 +272,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The scene's root objects, in creation order.</summary>
         public static List<Transform> Roots()
         {
             return objects.Where(go => go.transform.parent == null).Select(go => go.transform).ToList();
@@ -344,7 +313,6 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.finished);
         }
 
-        /// <summary>Posted continuations run on the loop, once a frame; what they throw is logged.</summary>
         sealed class LoopContext : SynchronizationContext
         {
             readonly Queue<KeyValuePair<SendOrPostCallback, object>> queue = new Queue<KeyValuePair<SendOrPostCallback, object>>();
@@ -437,7 +405,6 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>A running coroutine: a stack of nested enumerators and what the top one waits for.</summary>
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -450,10 +417,7 @@ namespace UnityEngine
         {
             this.owner = owner;
             stack.Push(routine);
-            Root = routine;
         }
-
-        internal IEnumerator Root { get; private set; }
 
         internal bool Ready(bool endOfFrame)
         {
@@ -480,7 +444,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Runs the coroutine up to its next yield.</summary>
         internal void Step()
         {
             waitFor = null;
@@ -520,7 +483,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>An operation that finishes later; coroutines yielding it resume once isDone.</summary>
     public partial class AsyncOperation : YieldInstruction
     {
         bool done;
@@ -537,7 +499,6 @@ namespace UnityEngine
 
         public event Action<AsyncOperation> completed;
 
-        /// <summary>Called by the stand-in that runs the operation.</summary>
         internal void Complete()
         {
             done = true;

@@ -17,14 +17,12 @@ namespace UnityEngine.Events
         {
             listeners.Clear();
         }
-
     }
 
     [Serializable]
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
         public void Invoke() { foreach (UnityAction d in listeners.ToArray()) d(); }
     }
 
@@ -32,7 +30,6 @@ namespace UnityEngine.Events
     public abstract partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in listeners.ToArray()) d(arg0); }
     }
 }
