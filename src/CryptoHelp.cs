@@ -3,9 +3,7 @@ using System.IO;
 
 public static class CryptoHelp
 {
-    /// <summary>
-    /// The MD5 of the rest of the stream, in lower-case hex.
-    /// </summary>
+    // The MD5 of the rest of the stream, in lower-case hex.
     public static string MD5(Stream stream)
     {
         using (var md5 = System.Security.Cryptography.MD5.Create())

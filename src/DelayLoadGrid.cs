@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// A vertical list that makes an instance of itemView only for the items in view: item i sits
-/// i * itemHeight below the top, and the content (this object) scrolled up by its local y shows the
-/// rows that fall within viewHeight.
-/// </summary>
+// A vertical list that makes an instance of itemView only for the items in view: item i sits i * itemHeight below the
+// top, and the content (this object) scrolled up by its local y shows the rows that fall within viewHeight.
 public class DelayLoadGrid : MonoBehaviour
 {
     public GameObject itemView;

@@ -3,10 +3,8 @@ using UnityEngine.Networking;
 
 public static class HttpUtility
 {
-    /// <summary>
-    /// GETs url. A failed try is sent again up to retryTimes more times; onFail gets the last try once
-    /// they are spent. Returns the first try's request.
-    /// </summary>
+    // GETs url. A failed try is sent again up to retryTimes more times; onFail gets the last try once they are spent.
+    // Returns the first try's request.
     public static UnityWebRequest Request(string url, Action<UnityWebRequest> onSuccess, Action<UnityWebRequest> onFail, int retryTimes, int timeoutSeconds)
     {
         UnityWebRequest request = UnityWebRequest.Get(url);

@@ -1,9 +1,7 @@
 using UnityEngine;
 
-/// <summary>
-/// Where bundles live: the remote server layout under WebRoot, the shipped copies in the streaming
-/// assets and the hot-updated or downloaded copies in the cache root.
-/// </summary>
+// Where bundles live: the remote server layout under WebRoot, the shipped copies in the streaming assets and the hot-
+// updated or downloaded copies in the cache root.
 public static class ResourceConstant
 {
     public static string WebRoot = "";
@@ -13,9 +11,7 @@ public static class ResourceConstant
     public static string gameResourceName = "gamemodel";
     public static string gameSymbleName = "gamemodelsymbol";
 
-    /// <summary>
-    /// Holds ResourceListMD5.txt, RemoteResourceList.zip and the files that the list names.
-    /// </summary>
+    // Holds ResourceListMD5.txt, RemoteResourceList.zip and the files that the list names.
     public static string RemoteAssetBundleUrl
     {
         get { return WebRoot + "AssetBundles/"; }

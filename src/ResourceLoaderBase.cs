@@ -1,9 +1,7 @@
 using System.Threading.Tasks;
 using UnityEngine;
 
-/// <summary>
-/// The loader that ResourceManager hands its calls to.
-/// </summary>
+// The loader that ResourceManager hands its calls to.
 public abstract class ResourceLoaderBase : MonoBehaviour
 {
     public abstract Task<T> Load<T>(string bundleName, string assetName, UnloadLevel unloadLevel, bool isEncrypted) where T : Object;

@@ -1,10 +1,8 @@
 using System;
 using UnityEngine;
 
-/// <summary>
-/// Calls onTick with the seconds since it was added, first after delay and then every interval
-/// (each frame when 0); onEnd runs when the timer or its host is destroyed.
-/// </summary>
+// Calls onTick with the seconds since it was added, first after delay and then every interval (each frame when 0);
+// onEnd runs when the timer or its host is destroyed.
 public class TimerBehaviour : MonoBehaviour
 {
     private Action<float> onTick;

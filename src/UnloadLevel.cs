@@ -1,6 +1,4 @@
-/// <summary>
-/// What a loader does with a bundle once the asset is loaded from it.
-/// </summary>
+// What a loader does with a bundle once the asset is loaded from it.
 public enum UnloadLevel
 {
     // The bundle is unloaded at once; the loaded assets stay.

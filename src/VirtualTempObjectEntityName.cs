@@ -1,6 +1,4 @@
-/// <summary>
-/// The kind of a virtual temporary object (VirtualTempObject.EntityName); no kinds are named by the code yet.
-/// </summary>
+// The kind of a virtual temporary object (VirtualTempObject.EntityName); no kinds are named by the code yet.
 public enum VirtualTempObjectEntityName
 {
 }

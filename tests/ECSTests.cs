@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
 
-/// <summary>Jobs 12 and 13: the ECS scenes, run by the player loop through the active World.</summary>
+// Jobs 12 and 13: the ECS scenes, run by the player loop through the active World.
 public class ECSTests : EngineTest
 {
     static EntityManager Manager => World.Active.GetOrCreateManager<EntityManager>();

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 14 to 22: the scripts that need only the engine, run by the player loop.</summary>
+// Jobs 14 to 22: the scripts that need only the engine, run by the player loop.
 public class EngineScriptsTests : EngineTest
 {
     [Fact]

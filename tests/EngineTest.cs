@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using UnityEngine;
 
-/// <summary>
-/// Base of the tests: each test starts on an empty scene with time, input, log and settings reset,
-/// Application.dataPath and persistentDataPath pointed at fresh temporary folders.
-/// </summary>
+// Base of the tests: each test starts on an empty scene with time, input, log and settings reset,
+// Application.dataPath and persistentDataPath pointed at fresh temporary folders.
 public abstract class EngineTest : IDisposable
 {
     protected readonly string TempFolder = Path.Combine(Path.GetTempPath(), "gameclient-tests", Guid.NewGuid().ToString("N"));
@@ -19,13 +17,13 @@ public abstract class EngineTest : IDisposable
         Directory.CreateDirectory(Engine.PersistentDataPath);
     }
 
-    /// <summary>Runs n frames of the player loop.</summary>
+    // Runs n frames of the player loop.
     protected static void Run(int n = 1)
     {
         Engine.RunFrames(n);
     }
 
-    /// <summary>Runs frames until done() holds, sleeping a little between frames, for at most timeoutMs.</summary>
+    // Runs frames until done() holds, sleeping a little between frames, for at most timeoutMs.
     protected static bool RunUntil(Func<bool> done, int timeoutMs = 5000)
     {
         DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
@@ -41,7 +39,7 @@ public abstract class EngineTest : IDisposable
         return true;
     }
 
-    /// <summary>A new GameObject holding a T.</summary>
+    // A new GameObject holding a T.
     protected static T Add<T>(string name = null) where T : Component
     {
         return new GameObject(name ?? typeof(T).Name).AddComponent<T>();

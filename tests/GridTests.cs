@@ -4,12 +4,12 @@ using GridMap;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 11: TestGrid's clicks and path marks, and the rules of PathGridMesh.FindWay.</summary>
+// Job 11: TestGrid's clicks and path marks, and the rules of PathGridMesh.FindWay.
 public class GridTests : EngineTest
 {
     const float CameraHeight = 30;
 
-    /// <summary>Clicks the screen point above the centre of ground cell x, z, seen by a camera at (10, 30, 10) looking down.</summary>
+    // Clicks the screen point above the centre of ground cell x, z, seen by a camera at (10, 30, 10) looking down.
     static void Click(float x, float z)
     {
         float tan = (float)Math.Tan(Math.PI / 6), aspect = (float)Screen.width / Screen.height;

@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 8 to 10: asset loading, on-demand resources with their debug panel, the texture download scene.</summary>
+// Jobs 8 to 10: asset loading, on-demand resources with their debug panel, the texture download scene.
 public class ResourceTests : EngineTest
 {
     readonly LoopbackServer server = new LoopbackServer();
@@ -193,7 +193,7 @@ public class ResourceTests : EngineTest
     }
 }
 
-/// <summary>A loopback HTTP server of in-memory files that counts the requests for each path.</summary>
+// A loopback HTTP server of in-memory files that counts the requests for each path.
 sealed class LoopbackServer : IDisposable
 {
     readonly HttpListener listener = new HttpListener();

@@ -5,9 +5,7 @@ namespace GameModel
 {
     public static class DynamicResourceManager
     {
-        /// <summary>
-        /// Downloads url and makes the resource from its bytes; throws when the download fails.
-        /// </summary>
+        // Downloads url and makes the resource from its bytes; throws when the download fails.
         public static Task<T> TryDownload<T>(string url, Func<byte[], T> creator)
         {
             TaskCompletionSource<T> result = new TaskCompletionSource<T>();

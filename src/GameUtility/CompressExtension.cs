@@ -5,9 +5,7 @@ namespace GameUtility
 {
     public static class CompressExtension
     {
-        /// <summary>
-        /// The bytes of the first entry of the zip archive held in data[offset, offset + count).
-        /// </summary>
+        // The bytes of the first entry of the zip archive held in data[offset, offset + count).
         public static byte[] DeCompress(this byte[] data, int offset, int count)
         {
             using (var archive = new ZipArchive(new MemoryStream(data, offset, count), ZipArchiveMode.Read))

@@ -1,8 +1,6 @@
 using System;
 
-/// <summary>
-/// Clock helpers: Now is the local time, and HighAccuracyTimestamp its milliseconds since the Unix epoch.
-/// </summary>
+// Clock helpers: Now is the local time, and HighAccuracyTimestamp its milliseconds since the Unix epoch.
 public static partial class DateTimeExtension
 {
     public static DateTime Now

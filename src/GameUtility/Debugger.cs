@@ -3,9 +3,7 @@ using UnityEngine;
 
 namespace GameUtility
 {
-    /// <summary>
-    /// Leveled log: a message is built and logged only when its level is at most debugLevel.
-    /// </summary>
+    // Leveled log: a message is built and logged only when its level is at most debugLevel.
     public static class Debugger
     {
         public static int debugLevel = 0;

@@ -2,9 +2,7 @@ using UnityEngine;
 
 public static partial class GameExtension
 {
-    /// <summary>
-    /// The first descendant of that name, depth first; inactive ones only when includeInactive.
-    /// </summary>
+    // The first descendant of that name, depth first; inactive ones only when includeInactive.
     public static GameObject FindChildByName(this GameObject go, string name, bool includeInactive = false)
     {
         foreach (Transform child in go.GetComponentsInChildren<Transform>(includeInactive))

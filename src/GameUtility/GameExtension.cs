@@ -1,14 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// Extension methods on engine objects used by the scripts. Partial, so each area adds its own.
-/// </summary>
+// Extension methods on engine objects used by the scripts. Partial, so each area adds its own.
 public static partial class GameExtension
 {
-    /// <summary>
-    /// Yields, for the transform and then each descendant depth first, its T component or null.
-    /// </summary>
+    // Yields, for the transform and then each descendant depth first, its T component or null.
     public static IEnumerable<T> GetEnumeratorComponentsInSelfChildren<T>(this Transform transform) where T : Component
     {
         yield return transform.GetComponent<T>();

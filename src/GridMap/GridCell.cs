@@ -3,9 +3,7 @@ using UnityEngine;
 
 namespace GridMap
 {
-    /// <summary>
-    /// A node of a path: the box at level Y of cell X, Z.
-    /// </summary>
+    // A node of a path: the box at level Y of cell X, Z.
     public class NodeBox
     {
         public int X;
@@ -13,18 +11,14 @@ namespace GridMap
         public int Z;
     }
 
-    /// <summary>
-    /// A face of a box as drawn.
-    /// </summary>
+    // A face of a box as drawn.
     public class BoxRect
     {
         public Color Color;
     }
 
-    /// <summary>
-    /// A box of a cell, from level Y up to level Y + Height. Color is the filled colour, UpRect.Color the
-    /// colour its top is drawn with.
-    /// </summary>
+    // A box of a cell, from level Y up to level Y + Height. Color is the filled colour, UpRect.Color the colour its
+    // top is drawn with.
     public class GridBox : NodeBox
     {
         public byte Height;
@@ -32,9 +26,7 @@ namespace GridMap
         public bool Available;
         public MoveType MoveType;
         public BoxRect UpRect = new BoxRect();
-        /// <summary>
-        /// The first vertex of the top in its block's mesh, -1 until a mesh holds it.
-        /// </summary>
+        // The first vertex of the top in its block's mesh, -1 until a mesh holds it.
         internal int TopVertex = -1;
 
         public int Top
@@ -43,9 +35,7 @@ namespace GridMap
         }
     }
 
-    /// <summary>
-    /// A cell of the grid and the boxes stacked in it.
-    /// </summary>
+    // A cell of the grid and the boxes stacked in it.
     public class GridCell
     {
         public Vector3 Position;

@@ -7,9 +7,7 @@ namespace GridMap
         Ground
     }
 
-    /// <summary>
-    /// What PathGridMesh.Fill puts in one cell: the box at level Y of cell X, Z.
-    /// </summary>
+    // What PathGridMesh.Fill puts in one cell: the box at level Y of cell X, Z.
     public class GridData
     {
         public byte X;

@@ -2,14 +2,10 @@ using System;
 
 namespace GridMap
 {
-    /// <summary>
-    /// A grid coordinate: x and z pick the cell, y the level of a box in it.
-    /// </summary>
+    // A grid coordinate: x and z pick the cell, y the level of a box in it.
     public struct IntVector3 : IEquatable<IntVector3>
     {
-        /// <summary>
-        /// The unset coordinate: it lies outside every map.
-        /// </summary>
+        // The unset coordinate: it lies outside every map.
         public static readonly IntVector3 Default = new IntVector3(-1, -1, -1);
         public static readonly IntVector3 Zero = new IntVector3(0, 0, 0);
 

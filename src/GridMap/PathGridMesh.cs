@@ -4,10 +4,7 @@ using UnityEngine;
 
 namespace GridMap
 {
-    /// <summary>
-    /// A grid of Length × Width cells of Size world units, each holding boxes, drawn as one mesh for each block
-    /// of BlockSizeSqrt × BlockSizeSqrt cells, with A* path finding over the boxes.
-    /// </summary>
+    // Cells of stacked boxes, drawn as one mesh per block of cells, with A* path finding over the boxes.
     public class PathGridMesh : MonoBehaviour
     {
         public int Length;
@@ -23,9 +20,6 @@ namespace GridMap
         GridCell[,] cells;
         Block[,] blocks = new Block[0, 0];
 
-        /// <summary>
-        /// One drawn block: its object, mesh and vertex colours, and the box of each quad.
-        /// </summary>
         class Block
         {
             public GameObject Object;
@@ -40,9 +34,6 @@ namespace GridMap
             SelectSize = new IntVector3(x, y, z);
         }
 
-        /// <summary>
-        /// Makes every cell with an available ground box at level 0.
-        /// </summary>
         public void InitializeCells()
         {
             cells = new GridCell[Length, Width];
@@ -66,9 +57,6 @@ namespace GridMap
             }
         }
 
-        /// <summary>
-        /// Sets the box at level data.Y of cell data.X, data.Z, adding it when the cell has none there.
-        /// </summary>
         public void Fill(GridData data)
         {
             var cell = cells[data.X, data.Z];
@@ -94,9 +82,6 @@ namespace GridMap
             return cells[x, z];
         }
 
-        /// <summary>
-        /// Replaces the block objects with new ones, children on the grid's layer, and builds their meshes.
-        /// </summary>
         public void RegenerateMesh()
         {
             foreach (var old in blocks)
@@ -121,9 +106,6 @@ namespace GridMap
             RebuildMesh();
         }
 
-        /// <summary>
-        /// Builds each block's mesh from its boxes: the tops in UpRect colours, the sides in the filled colours.
-        /// </summary>
         public void RebuildMesh()
         {
             for (int bx = 0; bx < blocks.GetLength(0); bx++)
@@ -171,18 +153,14 @@ namespace GridMap
             box.TopVertex = vertices.Count;
             AddQuad(block, box, vertices, colors, box.UpRect.Color,
                 new Vector3(x0, top, z0), new Vector3(x0, top, z1), new Vector3(x1, top, z1), new Vector3(x1, top, z0));
-            if (box.Height == 0)
+            var xs = new[] { x0, x1, x1, x0 };
+            var zs = new[] { z0, z0, z1, z1 };
+            for (int i = 0; box.Height != 0 && i < 4; i++)
             {
-                return;
+                int j = (i + 1) % 4;
+                AddQuad(block, box, vertices, colors, box.Color,
+                    new Vector3(xs[i], bottom, zs[i]), new Vector3(xs[i], top, zs[i]), new Vector3(xs[j], top, zs[j]), new Vector3(xs[j], bottom, zs[j]));
             }
-            AddQuad(block, box, vertices, colors, box.Color,
-                new Vector3(x0, bottom, z0), new Vector3(x0, top, z0), new Vector3(x1, top, z0), new Vector3(x1, bottom, z0));
-            AddQuad(block, box, vertices, colors, box.Color,
-                new Vector3(x1, bottom, z0), new Vector3(x1, top, z0), new Vector3(x1, top, z1), new Vector3(x1, bottom, z1));
-            AddQuad(block, box, vertices, colors, box.Color,
-                new Vector3(x1, bottom, z1), new Vector3(x1, top, z1), new Vector3(x0, top, z1), new Vector3(x0, bottom, z1));
-            AddQuad(block, box, vertices, colors, box.Color,
-                new Vector3(x0, bottom, z1), new Vector3(x0, top, z1), new Vector3(x0, top, z0), new Vector3(x0, bottom, z0));
         }
 
         void AddQuad(Block block, GridBox box, List<Vector3> vertices, List<Color> colors, Color color,
@@ -199,10 +177,7 @@ namespace GridMap
             block.Quads.Add(box);
         }
 
-        /// <summary>
-        /// The box under the mouse: x and z of its cell and its level, or Default when the ray through
-        /// CurrentCamera hits no block within layerMask.
-        /// </summary>
+        // The box under the mouse, or Default.
         public IntVector3 SelectedCoordinate
         {
             get
@@ -224,11 +199,7 @@ namespace GridMap
             }
         }
 
-        /// <summary>
-        /// Colours the tops of the boxes at level coordinate.y over length × width cells from coordinate. With
-        /// rebuild the colour is kept in the boxes and shows at the next RebuildMesh; without it only the drawn
-        /// mesh changes, at once.
-        /// </summary>
+        // With rebuild the colour shows at the next RebuildMesh; without it only the drawn mesh changes, at once.
         public void SetSelectColor(IntVector3 coordinate, int length, int width, Color color, bool rebuild)
         {
             for (int x = coordinate.x; x < coordinate.x + length; x++)
@@ -253,10 +224,6 @@ namespace GridMap
             }
         }
 
-        /// <summary>
-        /// Gives every box over length × width cells from its x and z its filled colour back, in the boxes and
-        /// in the drawn mesh.
-        /// </summary>
         public void ResetColor(IntVector3 from, int length, int width)
         {
             for (int x = from.x; x < from.x + length; x++)
@@ -292,11 +259,7 @@ namespace GridMap
             block.Mesh.colors = block.Colors;
         }
 
-        /// <summary>
-        /// A* from the box at start to the box at end: a step goes to a box of a neighbouring cell (diagonal ones
-        /// too when diagonal is set) that is Available and whose top is at most one level above or below. Gives
-        /// the boxes from start to end, or an empty list when there is no way.
-        /// </summary>
+        // A step goes to an Available box of a neighbouring cell whose top is at most one level off; empty when no way.
         public List<NodeBox> FindWay(IntVector3 start, IntVector3 end, bool diagonal)
         {
             var way = new List<NodeBox>();

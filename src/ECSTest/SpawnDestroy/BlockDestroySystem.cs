@@ -4,10 +4,8 @@ using Unity.Transforms;
 
 namespace ECSTest.SpawnDestroy
 {
-    /// <summary>
-    /// Destroys each BlockTag entity whose Position equals a DestroyTag entity's Position. It runs before
-    /// MoveParent, which destroys the DestroyTag entities themselves.
-    /// </summary>
+    // Destroys each BlockTag entity whose Position equals a DestroyTag entity's Position. It runs before MoveParent,
+    // which destroys the DestroyTag entities themselves.
     [UpdateBefore(typeof(MoveParent))]
     public class BlockDestroySystem : ComponentSystem
     {

@@ -11,10 +11,8 @@ namespace Game.Resource
         StreamingAssets
     }
 
-    /// <summary>
-    /// One line of the remote resource list (name,md5,length). A bundle's Name is its file name less
-    /// ResourceManager.bundleExtension.
-    /// </summary>
+    // One line of the remote resource list (name,md5,length). A bundle's Name is its file name less
+    // ResourceManager.bundleExtension.
     public class AssetSpec
     {
         public string Name { get; private set; }
@@ -66,9 +64,7 @@ namespace Game.Resource
             return ResourceMap.Instance.Download(this);
         }
 
-        /// <summary>
-        /// Downloads the bundle first when no copy is there; null when that download failed.
-        /// </summary>
+        // Downloads the bundle first when no copy is there; null when that download failed.
         public async Task<T> Load<T>(string assetName, UnloadLevel unloadLevel) where T : Object
         {
             await Download();

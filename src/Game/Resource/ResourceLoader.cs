@@ -5,10 +5,8 @@ using UnityEngine;
 
 namespace Game.Resource
 {
-    /// <summary>
-    /// Loads assets from bundle files: the cache root's hot-updated copy when there is one, else the
-    /// streaming assets' copy. Bundles flagged as encrypted are read as stored.
-    /// </summary>
+    // Loads assets from bundle files: the cache root's hot-updated copy when there is one, else the streaming assets'
+    // copy. Bundles flagged as encrypted are read as stored.
     public class ResourceLoader : ResourceLoaderBase
     {
         // The bundles kept by UnloadLevel.UnloadIfNotUsed, by bundle name.

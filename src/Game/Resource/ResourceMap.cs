@@ -7,19 +7,15 @@ using GameUtility;
 
 namespace Game.Resource
 {
-    /// <summary>
-    /// A download in progress; its Done ends true when the file is cached.
-    /// </summary>
+    // A download in progress; its Done ends true when the file is cached.
     public class AssetDownload
     {
         public AssetSpec Spec;
         public TaskCompletionSource<bool> Done = new TaskCompletionSource<bool>();
     }
 
-    /// <summary>
-    /// The on-demand loader: reads the remote resource list in Start and downloads a listed bundle
-    /// into the cache root when it is loaded or asked for.
-    /// </summary>
+    // The on-demand loader: reads the remote resource list in Start and downloads a listed bundle into the cache root
+    // when it is loaded or asked for.
     public class ResourceMap : ResourceLoader
     {
         public static ResourceMap Instance { get; private set; }
