@@ -53,8 +53,8 @@ public static class Program
             case "set": SetMember(Member(w[2], w[3], false), Component(Object(w[1], false), w[2]), string.Join(" ", w.Skip(4))); break;
             case "static": SetMember(Member(w[1], w[2], true), null, string.Join(" ", w.Skip(3))); break;
             case "mouse": Input.SetMousePosition(Vec2(w[1], w[2])); break;
-            case "press": Input.SetMouseButton(w.Length > 1 ? int.Parse(w[1]) : 0, true); break;
-            case "release": Input.SetMouseButton(w.Length > 1 ? int.Parse(w[1]) : 0, false); break;
+            case "press":
+            case "release": Input.SetMouseButton(w.Length > 1 ? int.Parse(w[1]) : 0, w[0] == "press"); break;
             case "click":
                 int button = w.Length > 3 && w[3] == "right" ? 1 : 0;
                 Input.SetMousePosition(Vec2(w[1], w[2]));
@@ -64,11 +64,10 @@ public static class Program
                 Engine.Frame();
                 break;
             case "uiclick": Engine.PointerClick(Object(w[1], false), Vector2.zero); break;
-            // As the editor wires a button's On Click () list to a public method of a component.
             case "onclick": object target = Component(Object(w[2], false), w[3]); Object(w[1], false).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => target.GetType().GetMethod(w[4]).Invoke(target, null)); break;
             case "uidrag": Engine.PointerDrag(Object(w[1], false), Vec2(w[2], w[3]), Vec2(w[4], w[5]), w.Length > 6 ? int.Parse(w[6]) : 1); break;
-            case "keydown": Input.SetKey(Enum.Parse<KeyCode>(w[1]), true); break;
-            case "keyup": Input.SetKey(Enum.Parse<KeyCode>(w[1]), false); break;
+            case "keydown":
+            case "keyup": Input.SetKey(Enum.Parse<KeyCode>(w[1]), w[0] == "keydown"); break;
             case "axis": Input.SetAxis(w[1], Number(w[2])); break;
             case "touch": Input.SetTouch(int.Parse(w[1]), Vec2(w[2], w[3])); break;
             case "untouch": Input.ReleaseTouch(int.Parse(w[1])); break;
@@ -157,23 +156,22 @@ public static class Program
 
     static void SetMember(MemberInfo m, object target, string text)
     {
-        Type type = m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
+        var f = m as FieldInfo;
+        var p = m as PropertyInfo;
+        Type type = f != null ? f.FieldType : p.PropertyType;
         if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(type))
         {
-            // An event gets a listener that logs its calls, as one wired in the editor would.
-            object e = m is FieldInfo ef ? ef.GetValue(target) : ((PropertyInfo)m).GetValue(target);
+            // An event gets a listener that logs its calls.
             MethodInfo add = type.GetMethod("AddListener");
-            add.Invoke(e, new object[] { Logger(add.GetParameters()[0].ParameterType, text) });
-            return;
+            add.Invoke(f != null ? f.GetValue(target) : p.GetValue(target), new object[] { Logger(add.GetParameters()[0].ParameterType, text) });
         }
-        object value = Parse(type, text, m.Name);
-        if (m is FieldInfo fi)
+        else if (f != null)
         {
-            fi.SetValue(target, value);
+            f.SetValue(target, Parse(type, text, m.Name));
         }
         else
         {
-            ((PropertyInfo)m).SetValue(target, value);
+            p.SetValue(target, Parse(type, text, m.Name));
         }
     }
 

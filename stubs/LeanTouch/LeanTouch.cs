@@ -200,12 +200,7 @@ namespace Lean.Touch
 
         public static float GetPinchRatio(List<LeanFinger> fingers, float wheelSensitivity = 0f)
         {
-            if (fingers.Count < 2)
-            {
-                return 1f;
-            }
-            float now = Spread(fingers, false), last = Spread(fingers, true);
-            return now > 0 && last > 0 ? last / now : 1f;
+            return 1f / GetPinchScale(fingers);
         }
 
         public static float GetTwistDegrees(List<LeanFinger> fingers)
