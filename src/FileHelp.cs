@@ -1,10 +1,8 @@
 using System.IO;
 using UnityEngine;
 
-/// <summary>
-/// Files by name: read from the cache root first, then from the streaming assets (empty when in neither); saved to the cache
-/// root.
-/// </summary>
+// Files by name: read from the cache root first, then from the streaming assets (empty when in neither); saved to the
+// cache root.
 public static class FileHelp
 {
     public static string ReadString(string fileName)

@@ -6,9 +6,7 @@ public static class LogConstant
 {
     public static string LogRoot;
 
-    /// <summary>
-    /// Opens the temp log, Log/Temp.log under the persistent data path.
-    /// </summary>
+    // Opens the temp log, Log/Temp.log under the persistent data path.
     public static void Initialize()
     {
         LogRoot = Path.Combine(Application.persistentDataPath, "Log");

@@ -1,8 +1,6 @@
 using UnityEngine;
 
-/// <summary>
-/// Runs the client in a window.
-/// </summary>
+// Runs the client in a window.
 public class SetScreenMode : MonoBehaviour
 {
     private void Start()

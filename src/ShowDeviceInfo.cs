@@ -1,8 +1,6 @@
 using UnityEngine;
 
-/// <summary>
-/// Shows the device and graphics device names in a label.
-/// </summary>
+// Shows the device and graphics device names in a label.
 public class ShowDeviceInfo : MonoBehaviour
 {
     private void OnGUI()

@@ -10,10 +10,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>
-/// Jobs 1, 2, 5, 6 and 7: GameApplication's start-up, the resource hot update, the sockets, the command loggers and the
-/// app services, against loopback servers.
-/// </summary>
+// Jobs 1, 2, 5, 6 and 7: GameApplication's start-up, the resource hot update, the sockets, the command loggers and the
+// app services, against loopback servers.
 public class StartUpTests : EngineTest
 {
     readonly LoopbackServer server = new LoopbackServer();
@@ -57,10 +55,8 @@ public class StartUpTests : EngineTest
         return port;
     }
 
-    /// <summary>
-    /// The shipped streaming assets, DebugConfig.txt naming the config URLs, the remote config on the server, the start UI,
-    /// then GameApplication woken as the scene loads.
-    /// </summary>
+    // The shipped streaming assets, DebugConfig.txt naming the config URLs, the remote config on the server, the start
+    // UI, then GameApplication woken as the scene loads.
     GameApplication StartApp(string remoteConfig, string firstConfigUrl = null, bool module = false)
     {
         string src = AppContext.BaseDirectory;
@@ -97,7 +93,7 @@ public class StartUpTests : EngineTest
         Run(2);
     }
 
-    /// <summary>The server's resource list (lines name,md5,length), its zip and its MD5, and the files it names.</summary>
+    // server's resource list (lines name,md5,length), its zip and its MD5, and the files it names.
     void ServeResources(params string[] nameThenData)
     {
         var lines = new List<string>();

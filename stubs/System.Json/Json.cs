@@ -17,7 +17,6 @@ namespace System.Json
 
         public abstract void Save(StringBuilder sb);
 
-        /// <summary>JSON text; a string primitive gives the string as it is.</summary>
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();

@@ -34,7 +34,6 @@ namespace UnityEngine
         public const int NeverSleep = -1;
     }
 
-    /// <summary>Marks a static method that runs once at play start: at the first frame, after the scene's Awake calls.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
@@ -57,7 +56,6 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        /// <summary>Asks each wantsToQuit handler; when none refuses, sends OnApplicationQuit to the scripts, raises quitting and ends the play.</summary>
         public static void Quit()
         {
             foreach (Func<bool> handler in wantsToQuit?.GetInvocationList() ?? new Delegate[0])
@@ -80,7 +78,6 @@ namespace UnityEngine
             Debug.Log("OpenURL " + url);
         }
 
-        /// <summary>Play start: clears the quit handlers of an earlier play and runs every [RuntimeInitializeOnLoadMethod].</summary>
         internal static void PlayStart()
         {
             wantsToQuit = null;
@@ -122,26 +119,22 @@ namespace UnityEngine
             get { return RuntimeInformation.OSDescription + " " + RuntimeInformation.OSArchitecture; }
         }
 
-        /// <summary>A hash of the machine and user names.</summary>
         public static string deviceUniqueIdentifier
         {
             get { return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName))).ToLowerInvariant(); }
         }
 
-        /// <summary>Megabytes of memory the process may use.</summary>
         public static int systemMemorySize
         {
             get { return (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024)); }
         }
 
-        /// <summary>The stand-in engine draws nothing: the name Unity reports without a graphics device.</summary>
         public static string graphicsDeviceName
         {
             get { return "Null Device"; }
         }
     }
 
-    /// <summary>Values saved as lines key=value in PlayerPrefs.txt under the persistent data path.</summary>
     public static class PlayerPrefs
     {
         public static int GetInt(string key, int defaultValue = 0)
@@ -175,7 +168,6 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        /// <summary>The screen point on the rect's plane, in the rect's local space: straight through for an overlay (no camera), else along the camera's ray.</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             Vector3 world = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
@@ -197,7 +189,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>There is no Java VM here: making one throws.</summary>
     public class AndroidJavaObject : IDisposable
     {
         public AndroidJavaObject()

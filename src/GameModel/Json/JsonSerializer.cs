@@ -3,9 +3,8 @@ using System.Text.Json;
 
 namespace GameModel.Json
 {
-    /// <summary>
-    /// Parses JSON text with System.Text.Json into System.Json values; numbers become int when they fit, else long, else double.
-    /// </summary>
+    // Parses JSON text with System.Text.Json into System.Json values; numbers become int when they fit, else long, else
+    // double.
     public static class JsonSerializer
     {
         public static JsonValue Deserialize(string text)

@@ -7,11 +7,9 @@ using System.Threading;
 
 namespace GameModel.Net
 {
-    /// <summary>
-    /// Frame layout, both ways: int32 little-endian N (the bytes after it), int16 LE opcode, int32 LE id, then N - 6 bytes of
-    /// payload. A received frame becomes a ProtoMessage through GetProtoObject on the receive thread and waits in
-    /// ByteCommands; the callbacks run on the main thread from CheckSend.
-    /// </summary>
+    // Frame layout, both ways: int32 little-endian N (the bytes after it), int16 LE opcode, int32 LE id, then N - 6
+    // bytes of payload. A received frame becomes a ProtoMessage through GetProtoObject on the receive thread and waits
+    // in ByteCommands; the callbacks run on the main thread from CheckSend.
     public class SocketClient
     {
         public static Func<int, short, byte[], int, int, ProtoMessage> GetProtoObject;

@@ -6,9 +6,7 @@ namespace GameModel.Utility
 {
     public static class SharpZip
     {
-        /// <summary>
-        /// Unzips the archive into the folder that holds it; an entry whose path leaves that folder is skipped.
-        /// </summary>
+        // Unzips the archive into the folder that holds it; an entry whose path leaves that folder is skipped.
         public static void DecomparessFile(string zipFileName)
         {
             string root = Path.GetFullPath(Path.GetDirectoryName(Path.GetFullPath(zipFileName))) + Path.DirectorySeparatorChar;
