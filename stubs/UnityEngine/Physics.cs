@@ -23,11 +23,6 @@ namespace UnityEngine
             return any;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
-        {
-            return Raycast(ray, out RaycastHit hit, maxDistance, layerMask);
-        }
-
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
         {
             Vector3 dir = direction.normalized;
@@ -38,21 +33,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                float reach = Math.Min(maxDistance, 1e6f);
-                float lo = 0, hi = reach;
-                for (int i = 0; i < 80; i++)
-                {
-                    float m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
-                    if (SegmentDistance(point1 + dir * m1, point2 + dir * m1, b) <= SegmentDistance(point1 + dir * m2, point2 + dir * m2, b))
-                    {
-                        hi = m2;
-                    }
-                    else
-                    {
-                        lo = m1;
-                    }
-                }
-                float t = (lo + hi) / 2;
+                float t = ArgMin(m => SegmentDistance(point1 + dir * m, point2 + dir * m, b), Math.Min(maxDistance, 1e6f), 80);
                 if (SegmentDistance(point1 + dir * t, point2 + dir * t, b) <= radius)
                 {
                     return true;
@@ -85,13 +66,14 @@ namespace UnityEngine
             }
         }
 
-        static float SegmentDistance(Vector3 a, Vector3 b, Bounds box)
+        // Where a function convex on [0, hi] is least, by ternary search.
+        static float ArgMin(Func<float, float> f, float hi, int steps)
         {
-            float lo = 0, hi = 1;
-            for (int i = 0; i < 60; i++)
+            float lo = 0;
+            for (int i = 0; i < steps; i++)
             {
                 float m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
-                if (PointDistance(a + (b - a) * m1, box) <= PointDistance(a + (b - a) * m2, box))
+                if (f(m1) <= f(m2))
                 {
                     hi = m2;
                 }
@@ -100,7 +82,12 @@ namespace UnityEngine
                     lo = m1;
                 }
             }
-            return PointDistance(a + (b - a) * ((lo + hi) / 2), box);
+            return (lo + hi) / 2;
+        }
+
+        static float SegmentDistance(Vector3 a, Vector3 b, Bounds box)
+        {
+            return PointDistance(a + (b - a) * ArgMin(t => PointDistance(a + (b - a) * t, box), 1, 60), box);
         }
 
         static float PointDistance(Vector3 p, Bounds box)
@@ -204,7 +191,6 @@ namespace UnityEngine
             }
             Vector3 n = Vector3.zero;
             n[axis] = sign;
-            Matrix4x4 toWorld = transform.localToWorldMatrix;
             Vector3 wn = new Vector3(toLocal.m00 * n.x + toLocal.m10 * n.y + toLocal.m20 * n.z, toLocal.m01 * n.x + toLocal.m11 * n.y + toLocal.m21 * n.z, toLocal.m02 * n.x + toLocal.m12 * n.y + toLocal.m22 * n.z);
             hit = new RaycastHit { collider = this, distance = tNear, point = ray.GetPoint(tNear), normal = wn.normalized };
             return true;

@@ -79,10 +79,7 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public int clickCount { get; set; }
         public bool dragging { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
 
         public override string ToString()
         {
@@ -282,9 +279,8 @@ namespace UnityEngine
     {
         public static void PointerClick(GameObject go, Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            var data = new PointerEventData(EventSystems.EventSystem.current) { position = position, pressPosition = position, button = button, clickCount = 1 };
+            var data = new PointerEventData(EventSystems.EventSystem.current) { position = position, pressPosition = position, button = button };
             GameObject target = HandlerOf<IPointerClickHandler>(go);
-            data.pointerPress = target;
             foreach (IPointerClickHandler h in Handlers<IPointerClickHandler>(target))
             {
                 Guard(() => h.OnPointerClick(data));
@@ -295,7 +291,6 @@ namespace UnityEngine
         {
             var data = new PointerEventData(EventSystems.EventSystem.current) { position = from, pressPosition = from, button = PointerEventData.InputButton.Left, dragging = true };
             GameObject target = HandlerOf<IDragHandler>(go);
-            data.pointerDrag = target;
             foreach (IBeginDragHandler h in Handlers<IBeginDragHandler>(target))
             {
                 Guard(() => h.OnBeginDrag(data));
