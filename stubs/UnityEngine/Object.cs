@@ -20,11 +20,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID()
-        {
-            return instanceId;
-        }
-
         public override string ToString()
         {
             return name + " (" + GetType().FullName + ")";
@@ -101,38 +96,6 @@ namespace UnityEngine
             return (T)Instantiate((Object)original);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            T copy = (T)Instantiate((Object)original);
-            Transform t = copy as Transform ?? (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            t.SetParent(parent, instantiateInWorldSpace);
-            return copy;
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = (T)Instantiate((Object)original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            t.position = position;
-            t.rotation = rotation;
-            return copy;
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T copy = (T)Instantiate((Object)original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            t.SetParent(parent, false);
-            t.position = position;
-            t.rotation = rotation;
-            return copy;
-        }
-
         public static Object Instantiate(Object original)
         {
             if (!IsAlive(original))
@@ -159,14 +122,9 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object
         {
-            return (T)FindObjectOfType(typeof(T));
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (Object o in Engine.FindObjects(type))
+            foreach (Object o in Engine.FindObjects(typeof(T)))
             {
-                return o;
+                return (T)o;
             }
             return null;
         }
