@@ -15,7 +15,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero { get { return new Vector2(0, 0); } }
-        public static Vector2 one { get { return new Vector2(1, 1); } }
 
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
         public float sqrMagnitude { get { return x * x + y * y; } }
@@ -45,10 +44,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
             this.z = z;
-        }
-
-        public Vector3(float x, float y) : this(x, y, 0)
-        {
         }
 
         public float this[int i]
@@ -113,11 +108,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
         {
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        }
-
-        public static Quaternion Euler(Vector3 euler)
-        {
-            return Euler(euler.x, euler.y, euler.z);
         }
 
         public static Quaternion Inverse(Quaternion q)
@@ -353,12 +343,6 @@ namespace UnityEngine
             size = hi - lo;
         }
 
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min, hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-
         public Vector3 ClosestPoint(Vector3 p)
         {
             return Vector3.Min(Vector3.Max(p, min), max);
@@ -422,15 +406,8 @@ namespace UnityEngine
         public const float Infinity = float.PositiveInfinity;
 
         public static float Abs(float f) { return Math.Abs(f); }
-        public static int Abs(int i) { return Math.Abs(i); }
-        public static float Min(float a, float b) { return Math.Min(a, b); }
-        public static float Max(float a, float b) { return Math.Max(a, b); }
-        public static int Min(int a, int b) { return Math.Min(a, b); }
-        public static int Max(int a, int b) { return Math.Max(a, b); }
-        public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
         public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
-        public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
 
         public static float DeltaAngle(float current, float target)
         {

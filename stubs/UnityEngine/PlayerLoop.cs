@@ -367,21 +367,18 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float fixedDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Reset()
         {
             time = 0;
             deltaTime = 0;
-            fixedDeltaTime = 0.02f;
             frameCount = 0;
         }
 
         internal static void Advance(float step)
         {
             deltaTime = step;
-            fixedDeltaTime = step;
             time += step;
             frameCount++;
         }
@@ -490,11 +487,6 @@ namespace UnityEngine
         public bool isDone
         {
             get { return done; }
-        }
-
-        public float progress
-        {
-            get { return done ? 1f : 0f; }
         }
 
         public event Action<AsyncOperation> completed;
