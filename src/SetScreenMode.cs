@@ -1,0 +1,10 @@
+using UnityEngine;
+
+// Runs the client in a window.
+public class SetScreenMode : MonoBehaviour
+{
+    private void Start()
+    {
+        Screen.fullScreen = false;
+    }
+}
