@@ -6,12 +6,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
+using GameModel.Net;
+using ILRuntime.Runtime.Intepreter;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Jobs 1, 2, 5, 6 and 7: GameApplication's start-up, the resource hot update, the sockets, the command loggers and the
-// app services, against loopback servers.
+// Jobs 1 to 7: GameApplication's start-up, the resource hot update, the hot-fix module (by reflection and by ILRuntime),
+// the sockets, the command loggers and the app services, against loopback servers.
 public class StartUpTests : EngineTest
 {
     readonly LoopbackServer server = new LoopbackServer();
@@ -57,7 +60,7 @@ public class StartUpTests : EngineTest
 
     // The shipped streaming assets, DebugConfig.txt naming the config URLs, the remote config on the server, the start
     // UI, then GameApplication woken as the scene loads.
-    GameApplication StartApp(string remoteConfig, string firstConfigUrl = null, bool module = false)
+    GameApplication StartApp(string remoteConfig, string firstConfigUrl = null, bool module = false, HotFixType hotFixType = HotFixType.Reflector)
     {
         string src = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(src, "src", "GameClient.csproj")))
@@ -70,7 +73,7 @@ public class StartUpTests : EngineTest
                 zip.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, "GameModel.dll"), "gamemodel");
         }
         string url = server.Root + "api/getclientconfig";
-        Save(Path.Combine(ResourceConstant.AssetBundleCacheRoot, "DebugConfig.txt"), Encoding.UTF8.GetBytes("{\"ConfigURL\": [\"" + (firstConfigUrl ?? url) + "\", \"" + url + "\"]}"));
+        Save(Path.Combine(ResourceConstant.AssetBundleCacheRoot, "DebugConfig.txt"), Encoding.UTF8.GetBytes("{\"HotFixType\": " + (int)hotFixType + ", \"ConfigURL\": [\"" + (firstConfigUrl ?? url) + "\", \"" + url + "\"]}"));
         server.Files["api/getclientconfig"] = Encoding.UTF8.GetBytes("{\"data\": {\"WebRoot\": \"" + server.Root + "\", " + remoteConfig + "}}");
 
         ui = UnityEngine.Object.Instantiate(View.Build(".: Canvas\nError/Message: Text\nError/Quit: Button\nError/Retry: Button\nError/Retry/Label: Text", "StartUI"));
@@ -198,6 +201,54 @@ public class StartUpTests : EngineTest
         writer.Write(1);
         writer.Write(payload);
         return frame.ToArray();
+    }
+
+    [Theory]
+    [InlineData(HotFixType.Reflector)]
+    [InlineData(HotFixType.ILRunTime)]
+    public void ModuleHandlesAFrameFromTheMainServerAndDropsAnUnknownOpcode(HotFixType hotFixType)
+    {
+        var gameServer = new TcpListener(IPAddress.Loopback, 0);
+        gameServer.Start();
+        Task.Run(async () =>
+        {
+            using (TcpClient client = await gameServer.AcceptTcpClientAsync())
+            {
+                client.GetStream().Write(Frame(999, "{}"));
+                client.GetStream().Write(Frame(1001, "{\"text\":\"hello\"}"));
+                await Task.Delay(5000);
+            }
+        });
+        StartApp("\"PublishVersion\": 0, \"MainServerIP\": \"127.0.0.1\", \"MainServerPort\": " + ((IPEndPoint)gameServer.LocalEndpoint).Port, module: true, hotFixType: hotFixType);
+        var received = new List<string>();
+        app.OnReceiveMessage += (name, parameter) => received.Add(name + " " + ((object[])parameter)[0]);
+
+        Assert.True(RunUntil(() => received.Count > 0), string.Join("\n", Engine.Log));
+        Run(5);
+        app.HotFix.InvokeScriptMethod(new ProtoMessage() { Opcode = 999 });
+        gameServer.Stop();
+
+        byte[] module = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "GameModel.dll"));
+        Assert.Equal(new[] { "ShowText {\"text\":\"hello\"}" }, received);
+        Assert.Equal(CryptoHelp.MD5(module, 0, module.Length), app.GameModelVersion);
+        Assert.IsType(hotFixType == HotFixType.Reflector ? typeof(HotFixReflector) : typeof(HotFixILRunTime), app.HotFix);
+    }
+
+    [Fact]
+    public void ILRunTimeCreatesAndFillsModuleObjects()
+    {
+        StartApp("\"PublishVersion\": 0", module: true, hotFixType: HotFixType.ILRunTime);
+        Assert.True(RunUntil(() => app.HotFix != null && app.HotFix.GameModelVersion != ""), string.Join("\n", Engine.Log));
+        HotFixILRunTime hotFix = (HotFixILRunTime)app.HotFix;
+
+        object message = hotFix.CreateInstance("GameModel.TextMessage");
+        var json = new System.Json.JsonObject();
+        json["Text"] = "filled";
+        json["Unknown"] = "skipped";
+        hotFix.DeserializeObject(json, message);
+
+        Assert.Equal("filled", ((ILTypeInstance)message).CLRInstance.ToString());
+        Assert.Null(hotFix.CreateInstance("GameModel.NoSuchType"));
     }
 
     [Fact]
