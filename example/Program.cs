@@ -186,6 +186,7 @@ public static class Program
         float[] n = type.IsValueType ? text.Split(',').Select(Number).ToArray() : null;
         if (type == typeof(Vector2)) return new Vector2(n[0], n[1]);
         if (type == typeof(Vector3)) return new Vector3(n[0], n[1], n.Length > 2 ? n[2] : 0);
+        if (type == typeof(Quaternion)) return Quaternion.Euler(n[0], n[1], n[2]);
         if (type == typeof(Color)) return new Color(n[0], n[1], n[2], n.Length > 3 ? n[3] : 1);
         if (typeof(Delegate).IsAssignableFrom(type)) return Logger(type, label);
         if (text == "null") return null;
