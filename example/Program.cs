@@ -20,6 +20,8 @@ public static class Program
         camera.transform.position = new Vector3(0, 1, -10);
         camera.AddComponent<Camera>();
         var start = new GameObject("Start");
+        start.SetActive(false);
+        bool awake = false;
         foreach (string name in args)
         {
             AddComponent(start, name);
@@ -35,11 +37,22 @@ public static class Program
             Console.WriteLine("> " + line);
             try
             {
-                Execute(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                // As in a loaded scene, the start components wake with their fields set: at the first command that does more than build.
+                if (!awake && !new[] { "add", "set", "static", "onclick" }.Contains(w[0]))
+                {
+                    awake = true;
+                    start.SetActive(true);
+                }
+                Execute(w);
             }
             catch (Exception e)
             {
                 Console.WriteLine("error: " + (e is TargetInvocationException ? e.InnerException : e).Message);
+            }
+            if (Engine.QuitRequested)
+            {
+                break;
             }
         }
         return 0;
@@ -69,6 +82,7 @@ public static class Program
             case "keydown":
             case "keyup": Input.SetKey(Enum.Parse<KeyCode>(w[1]), w[0] == "keydown"); break;
             case "axis": Input.SetAxis(w[1], Number(w[2])); break;
+            case "wheel": Input.SetMouseScroll(new Vector2(0, Number(w[1]))); break;
             case "touch": Input.SetTouch(int.Parse(w[1]), Vec2(w[2], w[3])); break;
             case "untouch": Input.ReleaseTouch(int.Parse(w[1])); break;
             case "run": Engine.RunFrames(w.Length > 1 ? int.Parse(w[1]) : 1); break;
@@ -225,7 +239,7 @@ public static class Program
     static void Wait(int ms)
     {
         DateTime end = DateTime.Now.AddMilliseconds(ms);
-        while (DateTime.Now < end)
+        while (DateTime.Now < end && !Engine.QuitRequested)
         {
             Engine.Frame();
             System.Threading.Thread.Sleep(1);

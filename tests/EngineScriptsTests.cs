@@ -12,7 +12,7 @@ using Xunit;
 public class EngineScriptsTests : EngineTest
 {
     [Fact]
-    public void GesturesReportHitObjectsDragAndPinch()
+    public void GesturesReportHitObjectsDragPinchTapsAndWheel()
     {
         new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>().transform.position = new Vector3(0, 0, -10);
         Add<BoxCollider>("Cube");
@@ -36,6 +36,24 @@ public class EngineScriptsTests : EngineTest
         Assert.True(gestures.pinchScale < 1f);
         Assert.Equal(gestures.pinchScale, pinches[0]);
         Assert.NotEqual(0f, gestures.twistDegrees);
+        // Two quick taps of one finger count 1, then 2; the wheel scrolled up pinches in.
+        var taps = new List<int>();
+        gestures.OnTap = t => taps.Add(t.FingerCount);
+        Input.ReleaseTouch(0);
+        Input.ReleaseTouch(1);
+        Run(2);
+        for (int i = 0; i < 2; i++)
+        {
+            Input.SetMouseButton(0, true);
+            Run();
+            Input.SetMouseButton(0, false);
+            Run();
+        }
+        Assert.Equal(new[] { 1, 2 }, taps);
+        Input.SetMouseScroll(new Vector2(0, 1));
+        Run();
+        Assert.True(pinches[1] < 1f);
+        Assert.Equal(1f / gestures.pinchScale, gestures.pinchRatio);
     }
 
     [Fact]

@@ -48,6 +48,7 @@ namespace Lean.Touch
         public static event Action<List<LeanFinger>> OnGesture;
 
         static readonly Dictionary<int, float> lastTapTime = new Dictionary<int, float>();
+        static readonly Dictionary<int, int> lastTapCount = new Dictionary<int, int>();
 
         public static List<LeanFinger> GetFingers(bool ignoreStartedOverGui, int requiredFingerCount = 0, LeanSelectable requiredSelectable = null)
         {
@@ -131,8 +132,9 @@ namespace Lean.Touch
                         if ((f.ScreenPosition - f.StartScreenPosition).magnitude < SwipeThreshold)
                         {
                             bool again = lastTapTime.TryGetValue(f.Index, out float last) && Time.time - last <= TapThreshold * 2;
-                            f.TapCount = again ? f.TapCount + 1 : 1;
+                            f.TapCount = again ? lastTapCount[f.Index] + 1 : 1;
                             lastTapTime[f.Index] = Time.time;
+                            lastTapCount[f.Index] = f.TapCount;
                             OnFingerTap?.Invoke(f);
                         }
                         else
@@ -188,19 +190,26 @@ namespace Lean.Touch
             return sum / fingers.Count;
         }
 
+        /// <summary>The change of the fingers' spread since the last frame; each notch of the mouse wheel scrolled up
+        /// multiplies it by 1 + wheelSensitivity (a notch down divides by it).</summary>
         public static float GetPinchScale(List<LeanFinger> fingers, float wheelSensitivity = 0f)
         {
-            if (fingers.Count < 2)
+            float scale = 1f;
+            if (fingers.Count >= 2)
             {
-                return 1f;
+                float now = Spread(fingers, false), last = Spread(fingers, true);
+                scale = now > 0 && last > 0 ? now / last : 1f;
             }
-            float now = Spread(fingers, false), last = Spread(fingers, true);
-            return now > 0 && last > 0 ? now / last : 1f;
+            if (wheelSensitivity != 0f)
+            {
+                scale *= (float)Math.Pow(1f + wheelSensitivity, Input.mouseScrollDelta.y);
+            }
+            return scale;
         }
 
         public static float GetPinchRatio(List<LeanFinger> fingers, float wheelSensitivity = 0f)
         {
-            return 1f / GetPinchScale(fingers);
+            return 1f / GetPinchScale(fingers, wheelSensitivity);
         }
 
         public static float GetTwistDegrees(List<LeanFinger> fingers)

@@ -16,8 +16,11 @@ namespace UnityEngine
         static readonly Dictionary<int, Touch> touchesBefore = new Dictionary<int, Touch>();
         static readonly List<Touch> touchList = new List<Touch>();
         static Vector3 mouseSet;
+        static Vector2 scrollSet;
 
         public static Vector3 mousePosition { get; private set; }
+
+        public static Vector2 mouseScrollDelta { get; private set; }
 
         public static int touchCount
         {
@@ -57,6 +60,12 @@ namespace UnityEngine
         public static void SetMousePosition(Vector2 position)
         {
             mouseSet = position;
+        }
+
+        /// <summary>The wheel's scroll for the next frame only.</summary>
+        public static void SetMouseScroll(Vector2 delta)
+        {
+            scrollSet = delta;
         }
 
         public static void SetMouseButton(int button, bool down)
@@ -106,6 +115,7 @@ namespace UnityEngine
             touchList.Clear();
             mouseSet = Vector3.zero;
             mousePosition = Vector3.zero;
+            scrollSet = mouseScrollDelta = Vector2.zero;
         }
 
         internal static void BeginFrame()
@@ -118,6 +128,8 @@ namespace UnityEngine
                 buttonsNow[i] = buttonsSet[i];
             }
             mousePosition = mouseSet;
+            mouseScrollDelta = scrollSet;
+            scrollSet = Vector2.zero;
             touchList.Clear();
             foreach (var f in fingersSet)
             {

@@ -92,7 +92,7 @@ namespace UnityEngine
 
         public static void RunFrames(int n)
         {
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < n && !QuitRequested; i++)
             {
                 Frame();
             }

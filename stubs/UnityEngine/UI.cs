@@ -226,6 +226,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public partial class Graphic : UIBehaviour
     {
         [SerializeField]
