@@ -47,8 +47,7 @@ namespace Lean.Touch
         public static event Action<LeanFinger> OnFingerSwipe;
         public static event Action<List<LeanFinger>> OnGesture;
 
-        static readonly Dictionary<int, float> lastTapTime = new Dictionary<int, float>();
-        static readonly Dictionary<int, int> lastTapCount = new Dictionary<int, int>();
+        static readonly Dictionary<int, (float At, int Count)> lastTap = new Dictionary<int, (float At, int Count)>();
 
         public static List<LeanFinger> GetFingers(bool ignoreStartedOverGui, int requiredFingerCount = 0, LeanSelectable requiredSelectable = null)
         {
@@ -131,10 +130,9 @@ namespace Lean.Touch
                     {
                         if ((f.ScreenPosition - f.StartScreenPosition).magnitude < SwipeThreshold)
                         {
-                            bool again = lastTapTime.TryGetValue(f.Index, out float last) && Time.time - last <= TapThreshold * 2;
-                            f.TapCount = again ? lastTapCount[f.Index] + 1 : 1;
-                            lastTapTime[f.Index] = Time.time;
-                            lastTapCount[f.Index] = f.TapCount;
+                            bool again = lastTap.TryGetValue(f.Index, out var last) && Time.time - last.At <= TapThreshold * 2;
+                            f.TapCount = again ? last.Count + 1 : 1;
+                            lastTap[f.Index] = (Time.time, f.TapCount);
                             OnFingerTap?.Invoke(f);
                         }
                         else
