@@ -67,7 +67,7 @@ public class CheckUpdate : MonoBehaviour
         }
         else
         {
-            serverVersionText.text = "升级版本:" + ++GameApplication.Instance.ClientVersion;
+            serverVersionText.text = "升级版本:" + (GameApplication.Instance.ClientVersion + 1);
         }
        
 
@@ -119,7 +119,6 @@ public class CheckUpdate : MonoBehaviour
         string resourceListZipURL = Path.Combine(ResourceConstant.RemoteAssetBundleUrl, "RemoteResourceList.zip");
         HttpUtility.Request(resourceListZipURL, r =>
         {
-            FileHelp.SaveString("ResourceListMD5.txt",rlmd5);
             try
             {
                 byte[] data = r.downloadHandler.data;
@@ -128,12 +127,14 @@ public class CheckUpdate : MonoBehaviour
                 byte[] bytes = data.DeCompress(0, data.Length);
                 Debugger.Log(() => { return "3=>" + bytes.Length;},5);
                 FileHelp.SaveByte("RemoteResourceList.txt", bytes, 0, bytes.Length);
+                FileHelp.SaveString("ResourceListMD5.txt",rlmd5);
                 ResourceListTextOnServer = Encoding.UTF8.GetString(bytes);
                 StartCoroutine(CheckFiles());
             }
             catch (System.Exception e)
             {
                 Debugger.LogError(() => { return "TryDownloadRemoteResourceList error " + e.Message + e.StackTrace; }, 0);
+                GameApplication.Instance.ShowQuit("[" + resourceListZipURL + "]" + e.Message + ",点击退出游戏!", null, null, "取消");
             }
         }, r =>
         {
@@ -255,7 +256,7 @@ public class CheckUpdate : MonoBehaviour
             string[] array2 = array[i].Split(',');
             if (array2.Length >= 2)
             {
-                FileSpec fileSpec = new FileSpec(array2[0], array2[1], array2[2]);
+                FileSpec fileSpec = new FileSpec(array[i]);
                 if (!fileSpecCollection.ContainsKey(fileSpec.Name))
                 {
                     fileSpecCollection.Add(fileSpec.Name, fileSpec);

@@ -70,7 +70,7 @@ public class GameApplication : MonoBehaviour
     public string NotificationToken = "";
 
     private static int configURLIndex = 0;
-    public static string[] configURLs = new string[] { "https://config.example/api/getclientconfig", "http://203.0.113.10:1180/api/getclientconfig" };
+    public static string[] configURLs = new string[] { "https://config.example/api/getclientconfig", "https://203.0.113.10:1180/api/getclientconfig" };
     private static bool quit = false;
 
     public IHotFixMain HotFix { get; set; }
@@ -228,7 +228,7 @@ public class GameApplication : MonoBehaviour
         if (ShowGraphicsDeviceInfo)
             gameObject.AddComponent<ShowDeviceInfo>();
 
-        Process process = await RunProcessAsync("wmic diskdrive get serialnumber");
+        using Process process = await RunProcessAsync("wmic diskdrive get serialnumber");
         string output = process.StandardOutput.ReadToEnd();
         HDID = output.Replace("SerialNumber", "").Replace('\n', ' ').Replace('\r', ' ').Trim();
         Debugger.LogWarning(() => "HDID:" + HDID, 0);
@@ -320,7 +320,7 @@ public class GameApplication : MonoBehaviour
             root += "/";
         string rootFullPath = Path.GetFullPath(root);
 
-        ZipInputStream zipStream = new ZipInputStream(new MemoryStream(FileHelp.Read(zipFileName)));
+        using ZipInputStream zipStream = new ZipInputStream(new MemoryStream(FileHelp.Read(zipFileName)));
         ZipEntry entry;
         while ((entry = zipStream.GetNextEntry()) != null)
         {
@@ -339,7 +339,7 @@ public class GameApplication : MonoBehaviour
             {
                 if (File.Exists(root + directoryName + fileName) & overWrite || !File.Exists(root + directoryName + fileName))
                 {
-                    FileStream fileStream = File.Create(root + directoryName + fileName);
+                    using FileStream fileStream = File.Create(root + directoryName + fileName);
                     int size = 2048;
                     byte[] buffer = new byte[2048];
                     while (true)
@@ -506,7 +506,7 @@ public class GameApplication : MonoBehaviour
         if (config.ContainsKey("ConfigURL"))
         {
             JsonArray urls = config["ConfigURL"] as JsonArray;
-            if (configURLs.Length < urls.Count)
+            if (configURLs.Length != urls.Count)
                 configURLs = new string[urls.Count];
             for (int i = 0; i < urls.Count; i++)
                 configURLs[i] = urls[i].ToString();
@@ -539,7 +539,7 @@ public class GameApplication : MonoBehaviour
         if (!string.IsNullOrEmpty(config))
         {
             foreach (KeyValuePair<string, JsonValue> pair in DeserializeConfig(config))
-                BaseConfig[pair.Key] = pair.Value;
+                (BaseConfig ??= new JsonObject())[pair.Key] = pair.Value;
         }
     }
 

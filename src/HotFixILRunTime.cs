@@ -446,7 +446,7 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
         // Unlike InvokeScriptMethod, an unknown opcode here is fatal to the caller.
         if (mc == null)
         {
-            throw new Exception("GetProtoObject method not found " + mc);
+            throw new Exception("GetProtoObject method not found " + opcode);
         }
 
         System.DateTime st = DateTime.Now;
@@ -815,13 +815,11 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
                     {
                         if (f.FieldType == typeof(double))
                         {
-                            // This unboxing cast succeeds only when the JSON value is already a
-                            // boxed double. Any other numeric type throws and falls to the catch.
-                            val = (double)val;
+                            val = Convert.ToDouble(val);
                         }
                         else if (f.FieldType == typeof(float))
                         {
-                            val = (float)val;
+                            val = Convert.ToSingle(val);
                         }
                         else
                         {

@@ -23,7 +23,7 @@ public class NavMeshSourceTag : MonoBehaviour
 
     void OnDisable()
     {
-        var col = GetComponentInChildren<BoxCollider>();
+        var col = GetComponentInChildren<BoxCollider>(true);
         if (col != null)
         {
             m_BoxColliders.Remove(col);

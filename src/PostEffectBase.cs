@@ -43,4 +43,10 @@ public class PostEffectBase : MonoBehaviour
         
     }
 
+    void OnDestroy()
+    {
+        if (_material != null)
+            Destroy(_material);
+    }
+
 }

@@ -197,8 +197,9 @@ public class ResourceMapCell
 
     public async void Download()
     {
+        if (tb == null)
+            tb = TimerBehaviour.AddBehaviour(ShowDownloadProgress, 0f, 0f, null, Root);
         await Data.Download();
-        tb = TimerBehaviour.AddBehaviour(ShowDownloadProgress, 0f, 0f, null, Root);
 
     }
 

@@ -28,9 +28,9 @@ public abstract class SingletonBase<T> : MonoBehaviour where T : Component
 
     protected virtual void Awake()
     {
-        // The first instance to wake keeps the slot and survives scene loads. Any later duplicate
-        // destroys its whole GameObject.
-        if (instance == null)
+        // The first instance to wake, or the one that Instance already found, keeps the slot and
+        // survives scene loads. Any later duplicate destroys its whole GameObject.
+        if (instance == null || instance == this)
         {
             instance = this as T;
             DontDestroyOnLoad(gameObject);

@@ -45,6 +45,12 @@ public class TestShowCommand : MonoBehaviour
         
     }
 
+    void OnDestroy()
+    {
+        GameApplication.Instance.OnSendMessage -= SendCommand;
+        GameApplication.Instance.OnReceiveMessage -= ReceiveCommand;
+    }
+
     public void SendCommand(object name, object parameter)
     {
         if (!IgnoreCommand.Contains(name.ToString()))

@@ -60,9 +60,9 @@ public class TestShowNetCommand : MonoBehaviour
     bool getRecJsonPara(out string jsonPara, object rawParaObject)
     {
         jsonPara = null;
-        // The payload is the first element of an object array. A null array logs only the name and
+        // The payload is the first element of an object array. Anything else logs only the name and
         // time.
-        var paraList = (object[])rawParaObject;
+        var paraList = rawParaObject as object[];
         if (paraList == null)
             return false;
 

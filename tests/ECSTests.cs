@@ -49,6 +49,7 @@ public class ECSTests : EngineTest
         Assert.Equal(Color.red, Manager.GetSharedComponentData<MeshInstanceRenderer>(attach.Parent).material.color);
         Assert.Equal(Color.green, Manager.GetSharedComponentData<MeshInstanceRenderer>(attach.Child).material.color);
         Vector3 offset = PositionOf(attach.Child) - PositionOf(attach.Parent);
+        Assert.Equal(Vector3.right, offset);
 
         Input.SetAxis("Horizontal", 1f);
         Input.SetAxis("Vertical", -0.5f);

@@ -18,17 +18,16 @@ public class EngineScriptsTests : EngineTest
         Add<BoxCollider>("Cube");
         Add<LeanTouch>();
         var gestures = Add<GestureEventSystem>();
-        var begun = new List<GameObject>();
+        var begun = new List<string>();
         var pinches = new List<float>();
-        gestures.OnDragBegin = d => begun.Add(d.StartObject);
+        gestures.OnDragBegin = d => begun.Add(d.StartObject?.name + d.FingerCount);
         gestures.OnPinch = p => pinches.Add(p.Value);
         Input.SetTouch(0, new Vector2(640, 360));
         Run();
-        Assert.Equal("Cube", begun[0].name);
-        // A press on empty space keeps the object of the last hit.
+        // A second finger pressed on empty space: no start object, two fingers.
         Input.SetTouch(1, new Vector2(10, 10));
         Run();
-        Assert.Equal("Cube", begun[1].name);
+        Assert.Equal(new[] { "Cube1", "2" }, begun);
         Input.SetTouch(0, new Vector2(600, 300));
         Input.SetTouch(1, new Vector2(50, 70));
         Run();
@@ -86,6 +85,11 @@ public class EngineScriptsTests : EngineTest
         tag.enabled = false;
         NavMeshSourceTag.Collect(ref sources);
         Assert.Empty(sources);
+        tag.enabled = true;
+        root.SetActive(false);
+        root.SetActive(true);
+        NavMeshSourceTag.Collect(ref sources);
+        Assert.Single(sources);
     }
 
     [Fact]
@@ -165,6 +169,11 @@ public class EngineScriptsTests : EngineTest
     {
     }
 
+    class Reader : MonoBehaviour
+    {
+        void Awake() { _ = Single.Instance; }
+    }
+
     [Fact]
     public void SingletonKeepsTheFirstAndDestroysDuplicates()
     {
@@ -174,6 +183,17 @@ public class EngineScriptsTests : EngineTest
         Run();
         Assert.Same(first, Single.Instance);
         Assert.True(duplicate == null);
+        // A scene singleton read by another script before its own Awake stays.
+        Object.Destroy(first.gameObject);
+        Run();
+        var scene = new GameObject("Scene");
+        scene.SetActive(false);
+        scene.AddComponent<Reader>();
+        Single inScene = scene.AddComponent<Single>();
+        scene.SetActive(true);
+        Run();
+        Assert.Same(inScene, Single.Instance);
+        Assert.True(inScene != null);
     }
 
     [Fact]

@@ -191,6 +191,17 @@ public class StartUpTests : EngineTest
         Assert.Equal(0, server.Hits("AssetBundles/RemoteResourceList.zip"));
     }
 
+    [Fact]
+    public void ABadResourceListZipOffersQuitAndKeepsTheOldListMd5()
+    {
+        ServeResources("notes.txt", "n");
+        server.Files["AssetBundles/RemoteResourceList.zip"] = Encoding.UTF8.GetBytes("not a zip");
+        StartApp("\"PublishVersion\": 1");
+
+        Assert.True(RunUntil(() => app.startErrorText.text.Contains("RemoteResourceList.zip")), string.Join("\n", Engine.Log));
+        Assert.Equal("", FileHelp.ReadString("ResourceListMD5.txt"));
+    }
+
     static byte[] Frame(short opcode, string text)
     {
         byte[] payload = Encoding.UTF8.GetBytes(text);
@@ -245,9 +256,12 @@ public class StartUpTests : EngineTest
         var json = new System.Json.JsonObject();
         json["Text"] = "filled";
         json["Unknown"] = "skipped";
+        json["Size"] = new System.Json.JsonPrimitive(2.5);
         hotFix.DeserializeObject(json, message);
 
-        Assert.Equal("filled", ((ILTypeInstance)message).CLRInstance.ToString());
+        object instance = ((ILTypeInstance)message).CLRInstance;
+        Assert.Equal("filled", instance.ToString());
+        Assert.Equal(2.5f, instance.GetType().GetField("Size").GetValue(instance));
         Assert.Null(hotFix.CreateInstance("GameModel.NoSuchType"));
     }
 
@@ -274,15 +288,17 @@ public class StartUpTests : EngineTest
         app.OnReceiveMessage("Ping", new object[] { "{}" });
         app.OnSendMessage("MoveTo", "{}");
         app.OnSendMessage("Login", "{\"id\":7}");
+        app.OnReceiveMessage("Chat", "hi");
 
         Assert.True(connected);
         string[] logged = Engine.Log.Where(l => l.Contains("==") || l.Contains("--")).ToArray();
-        Assert.Equal(5, logged.Length);
+        Assert.Equal(7, logged.Length);
         Assert.Matches(@"^Log: Rec<=====ShowText T:\d\d:\d\d:\d{4}\n\{\n    ""a"": \[\n        1,\n        2\n    \]\n\}$", logged[0]);
         Assert.StartsWith("Log: ---> ShowText:{\"a\":[1,2]} T: ", logged[1]);
         Assert.StartsWith("Log: Send=====>MoveTo T:", logged[2]);
         Assert.StartsWith("Log: Send=====>Login T:", logged[3]);
         Assert.StartsWith("Log: <------- Login:{\"id\":7} T: ", logged[4]);
+        Assert.StartsWith("Log: Rec<=====Chat T:", logged[5]);
     }
 
     [Fact]

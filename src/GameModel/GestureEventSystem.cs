@@ -114,21 +114,17 @@ namespace GameModel
         {
             GetHitObject(finger, dragGestureEventData);
             dragGestureEventData.DeltaMove = finger.ScreenDelta;
-            dragGestureEventData.FingerCount = finger.TapCount;
+            dragGestureEventData.FingerCount = LeanTouch.Fingers.Count;
             return dragGestureEventData;
         }
 
         private void OnFingerDown(LeanFinger finger)
         {
-            // StartObject is only overwritten on a hit, so a press on empty space keeps the object
-            // from the previous press.
+            // A press on empty space sets StartObject to null.
             var gameObject = GetHitObject(finger, null);
-            if(gameObject != null)
-            {
-                tapGestureEventData.StartObject = gameObject;
-                dragGestureEventData.StartObject = gameObject;
-                pinchGestureEventData.StartObject = gameObject;
-            }
+            tapGestureEventData.StartObject = gameObject;
+            dragGestureEventData.StartObject = gameObject;
+            pinchGestureEventData.StartObject = gameObject;
             // Drag data is built only when someone listens.
             if (OnDragBegin != null)
             {

@@ -28,6 +28,7 @@ namespace GameModel
     public class TextMessage
     {
         public string Text;
+        public float Size;
 
         /// <summary>
         /// The payload is the text (a JSON object) in UTF-8.

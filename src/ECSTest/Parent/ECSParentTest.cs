@@ -68,7 +68,7 @@ namespace ECSTest.Parent
             // A separate entity carries the Attach data that links the parent and the child.
             Entity newDire = manager.CreateEntity(blockArcheType);
 
-            manager.SetComponentData(newBlock, new Position { Value = new Unity.Mathematics.float3(-1, 0, 0) });
+            manager.SetComponentData(newDire, new Position { Value = new Unity.Mathematics.float3(-1, 0, 0) });
             manager.AddComponentData(newDire, new Attach { Parent = parent, Child = newBlock });
 
             return newBlock;
