@@ -11,7 +11,7 @@ using UnityEngine.UI;
 public class CheckUpdate : MonoBehaviour
 {
     string remoteResourceListMD5 = string.Empty;
-    string dian = ".";
+    string dots = ".";
 
     public GameObject downloadRoot;
     public GameObject updateMask;
@@ -27,12 +27,12 @@ public class CheckUpdate : MonoBehaviour
     public Text clientVersionText;
     public Text serverVersionText;
     public Text cacheText;
-    float mytime = 0;
-    int myT = 0;
+    float nextDotTime = 0;
+    int dotCount = 0;
 
     string ResourceListTextOnServer;
 
-    Dictionary<string, FileSpec> fileSpecSever = new Dictionary<string, FileSpec>();
+    Dictionary<string, FileSpec> fileSpecServer = new Dictionary<string, FileSpec>();
     Dictionary<string, FileSpec> fileSpecClient = new Dictionary<string, FileSpec>();
     Queue<FileSpec> files = new Queue<FileSpec>();
 
@@ -78,7 +78,7 @@ public class CheckUpdate : MonoBehaviour
         downloadButton.onClick.AddListener(BeginDownload);
         
         cancelButton = buttonsRoot.FindChildByName("cancelButton", true).GetComponent<Button>();
-        cancelButton.onClick.AddListener(CnacelDownload);
+        cancelButton.onClick.AddListener(CancelDownload);
 
         versionTipsRoot = downloadRoot.FindChildByName("versionTipsRoot", true);
         dowloadStatusInfo = versionTipsRoot.FindChildByName("dowloadStatusInfo", true).GetComponent<Text>();
@@ -150,7 +150,7 @@ public class CheckUpdate : MonoBehaviour
         StartUpdateFiles();
     }
 
-    public void CnacelDownload()
+    public void CancelDownload()
     {
         GameApplication.QuitGame();
     }
@@ -177,20 +177,19 @@ public class CheckUpdate : MonoBehaviour
 
     void OnBeginCheckFile(FileSpec fs)
     {
-        string headlerstr = ".";
         if (dowloadStatusInfo != null)
         {
-             dowloadStatusInfo.text = "正在获取版本信息"+dian;
+             dowloadStatusInfo.text = "正在获取版本信息"+dots;
         }
-        if (mytime < Time.time)
+        if (nextDotTime < Time.time)
         {
-            mytime += (float)0.1;
-            dian += headlerstr;
-            myT++;
-            if (myT > 4)
+            nextDotTime += 0.1f;
+            dots += ".";
+            dotCount++;
+            if (dotCount > 4)
             {
-                myT = 0;
-                dian = ".";
+                dotCount = 0;
+                dots = ".";
             }
         }
     }
@@ -223,15 +222,14 @@ public class CheckUpdate : MonoBehaviour
         this.FillFileSpecClientByHotFixList();
     }
 
-    void FillFileSpecSever()
+    void FillFileSpecServer()
     {
-        this.FillFileSpecCollection(this.ResourceListTextOnServer, this.fileSpecSever);
+        this.FillFileSpecCollection(this.ResourceListTextOnServer, this.fileSpecServer);
     }
 
     void FillFileSpecClientByResourceList()
     {
-        string text = string.Empty;
-        text = FileHelp.ReadString("ResourceList.txt");
+        string text = FileHelp.ReadString("ResourceList.txt");
         this.FillFileSpecCollection(text, this.fileSpecClient);
     }
 
@@ -247,16 +245,13 @@ public class CheckUpdate : MonoBehaviour
         {
             return;
         }
-        string[] array = text.Split(new char[]
+        string[] lines = text.Split('\n');
+        for (int i = 0,l=lines.Length; i < l; i++)
         {
-            '\n'
-        });
-        for (int i = 0,l=array.Length; i < l; i++)
-        {
-            string[] array2 = array[i].Split(',');
-            if (array2.Length >= 2)
+            string[] fields = lines[i].Split(',');
+            if (fields.Length >= 2)
             {
-                FileSpec fileSpec = new FileSpec(array[i]);
+                FileSpec fileSpec = new FileSpec(lines[i]);
                 if (!fileSpecCollection.ContainsKey(fileSpec.Name))
                 {
                     fileSpecCollection.Add(fileSpec.Name, fileSpec);
@@ -280,9 +275,9 @@ public class CheckUpdate : MonoBehaviour
             File.Create(ResourceConstant.AssetBundleCacheRoot + "/HotFixList.txt").Close();
         }
         FillFileSpecClient();
-        FillFileSpecSever();
+        FillFileSpecServer();
 
-        foreach (FileSpec fs in fileSpecSever.Values)
+        foreach (FileSpec fs in fileSpecServer.Values)
         {
             if (NeedUpdateFile(fs) && IsInsideCacheRoot(fs.Name))
             {
@@ -420,7 +415,7 @@ public class CheckUpdate : MonoBehaviour
     {
         if (zipFileName.EndsWith(".zip"))
         {
-            GameModel.Utility.SharpZip.DecomparessFile(zipFileName);
+            GameModel.Utility.SharpZip.DecompressFile(zipFileName);
         }
     }
 
@@ -428,11 +423,11 @@ public class CheckUpdate : MonoBehaviour
     {
         if (!fileSpecClient.ContainsKey(fileName))
         {
-            fileSpecClient.Add(fileName, fileSpecSever[fileName]);
+            fileSpecClient.Add(fileName, fileSpecServer[fileName]);
         }
         else
         {
-            fileSpecClient[fileName] = fileSpecSever[fileName];
+            fileSpecClient[fileName] = fileSpecServer[fileName];
         }
         string hotFixPath = ResourceConstant.AssetBundleCacheRoot + "/HotFixList.txt";
         string md5 = string.Empty;
