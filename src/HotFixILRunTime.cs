@@ -44,7 +44,7 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
         RegisterMethodDelegates();
         RegisterFunctionDelegates();
         RegisterDelegateConvertors();
-        ExcuteAOTGenericMethod();
+        ExecuteAOTGenericMethod();
         RegisterCLRMethodRedirections();
     }
 
@@ -305,7 +305,7 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
             });
         });
 
-        // This relies on the Func<ILTypeInstance, bool> registration in ExcuteAOTGenericMethod.
+        // This relies on the Func<ILTypeInstance, bool> registration in ExecuteAOTGenericMethod.
         appdomain.DelegateManager.RegisterDelegateConvertor<System.Predicate<ILRuntime.Runtime.Intepreter.ILTypeInstance>>((act) =>
         {
             return new System.Predicate<ILRuntime.Runtime.Intepreter.ILTypeInstance>((obj) =>
@@ -323,7 +323,7 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
         });
     }
 
-    public void ExcuteAOTGenericMethod()
+    public void ExecuteAOTGenericMethod()
     {
         appdomain.DelegateManager.RegisterMethodDelegate<UnityEngine.AnimatorOverrideController>();
         appdomain.DelegateManager.RegisterMethodDelegate<UnityEngine.RuntimeAnimatorController>();
@@ -350,7 +350,7 @@ public class HotFixILRunTime : MonoBehaviour, IHotFixMain
         // the Mdb reader.
         if (GameApplication.Instance.UsePDB)
         {
-            TextAsset symbolBytes = await ResourceManager.Load<TextAsset>(ResourceConstant.gameSymbleName, ResourceConstant.gameSymbleName, UnloadLevel.UnloadIfNotUsed, true);
+            TextAsset symbolBytes = await ResourceManager.Load<TextAsset>(ResourceConstant.gameSymbolName, ResourceConstant.gameSymbolName, UnloadLevel.UnloadIfNotUsed, true);
             MemoryStream p = new MemoryStream(symbolBytes.bytes);
             appdomain.LoadAssembly(fs, p, new MdbReaderProvider());
             StartGame();

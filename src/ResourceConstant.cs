@@ -9,7 +9,7 @@ public static class ResourceConstant
     public static string IOSSuffix = "";
     public static string CryptoKey = "";
     public static string gameResourceName = "gamemodel";
-    public static string gameSymbleName = "gamemodelsymbol";
+    public static string gameSymbolName = "gamemodelsymbol";
 
     // Holds ResourceListMD5.txt, RemoteResourceList.zip and the files that the list names.
     public static string RemoteAssetBundleUrl

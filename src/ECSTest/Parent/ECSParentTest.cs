@@ -66,10 +66,10 @@ namespace ECSTest.Parent
             manager.AddSharedComponentData(newBlock, new MeshInstanceRenderer { mesh = blockMesh, material = mat });
 
             // A separate entity carries the Attach data that links the parent and the child.
-            Entity newDire = manager.CreateEntity(blockArcheType);
+            Entity attach = manager.CreateEntity(blockArcheType);
 
-            manager.SetComponentData(newDire, new Position { Value = new Unity.Mathematics.float3(-1, 0, 0) });
-            manager.AddComponentData(newDire, new Attach { Parent = parent, Child = newBlock });
+            manager.SetComponentData(attach, new Position { Value = new Unity.Mathematics.float3(-1, 0, 0) });
+            manager.AddComponentData(attach, new Attach { Parent = parent, Child = newBlock });
 
             return newBlock;
         }

@@ -7,7 +7,7 @@ namespace GameModel.Utility
     public static class SharpZip
     {
         // Unzips the archive into the folder that holds it; an entry whose path leaves that folder is skipped.
-        public static void DecomparessFile(string zipFileName)
+        public static void DecompressFile(string zipFileName)
         {
             string root = Path.GetFullPath(Path.GetDirectoryName(Path.GetFullPath(zipFileName))) + Path.DirectorySeparatorChar;
             using (ZipFile zip = new ZipFile(zipFileName))
