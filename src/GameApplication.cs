@@ -325,8 +325,7 @@ public class GameApplication : MonoBehaviour
         while ((entry = zipStream.GetNextEntry()) != null)
         {
             string directoryName = "";
-            string entryName = "";
-            entryName = entry.Name;
+            string entryName = entry.Name;
             if (entryName != "")
                 directoryName = Path.GetDirectoryName(entryName) + "/";
 

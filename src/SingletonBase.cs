@@ -11,7 +11,7 @@ public abstract class SingletonBase<T> : MonoBehaviour where T : Component
             // A scene object is preferred, and a new GameObject is created only when none exists.
             if (instance == null)
             {
-                instance = FindObjectOfType<T>() as T;
+                instance = FindObjectOfType<T>();
                 if (instance == null)
                 {
                     GameObject obj = new GameObject

@@ -7,7 +7,7 @@ namespace GameModel
     /// Shared base for gesture payloads. Selection is the object under the finger now, and
     /// StartObject is the one hit when the finger went down.
     /// </summary>
-    public abstract class GestureEventData : object
+    public abstract class GestureEventData
     {
         public GameObject Selection { get; set; }
 
